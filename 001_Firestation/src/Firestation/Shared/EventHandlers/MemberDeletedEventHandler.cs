@@ -1,0 +1,36 @@
+using System;
+using Firestation.Shared.Events;
+using Firestation.Shared.Interfaces;
+using Firestation.Shared.Observables;
+using LorneVex.Core.Mobile.Implementations;
+
+namespace Firestation.Shared.EventHandlers
+{
+    public class MemberDeletedEventHandler : BaseEventHandler<MemberDeleted>
+    {
+        private readonly IFsMembersStore _store;
+        private readonly RemoteEventHandledObservable _obs;
+
+        public MemberDeletedEventHandler(IFsMembersStore store, RemoteEventHandledObservable obs)
+        {
+            _store = store;
+            _obs = obs;
+        }
+
+        public override bool Handle(MemberDeleted @event)
+        {
+            if (@event == null)
+            {
+                throw new ArgumentNullException(nameof(@event));
+            }
+
+            var member = _store.GetByEntityId(@event.EntityId);
+            if (member != null)
+            {
+                _store.RemoveMemberFromFs(member.Id);
+                _obs.Notify(@event);
+            }
+            return true;
+        }
+    }
+}

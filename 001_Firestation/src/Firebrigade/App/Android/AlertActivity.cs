@@ -18,6 +18,7 @@ using Firestation.Shared.Interfaces;
 using Firestation.Shared.Models;
 using MassTransit;
 using Firestation.Shared.Events;
+using LightInject;
 
 namespace Firebrigade.App.Android
 {

@@ -25,6 +25,7 @@ namespace Firebrigade.App.Android
         public override void OnCreate()
         {
             base.OnCreate();
+            RegisterActivityLifecycleCallbacks(this);
             _container = new AndroidContainerSetup(this).CreateContainer();
             // Opened right after the container is built so per-scope services can be resolved
             // through ContainerScope; it stays open until Dispose.

@@ -47,6 +47,7 @@ namespace Firebrigade.App.Android {
     /// </summary>
     [Activity(
         Label = "firebrigade",
+        MainLauncher = true,
         Icon = "@mipmap/icon",
         Theme = "@style/AppTheme.NoActionBar",
         ScreenOrientation = ScreenOrientation.Portrait

@@ -40,7 +40,7 @@ namespace Firestation.App.Android
             this.callback = callback;
         }
 
-        internal void Init(bool fullOnly)
+        internal void Init(bool fullOnly = false)
         {
             if (IsAdHidden())
             {

@@ -16,7 +16,7 @@ namespace Firestation.Shared.Api
     /// </summary>
     public class AuthApiGate
     {
-        private const string AUTH_URL = "https://identity.backend.example/";
+        private static readonly string AUTH_URL = Api.AUTH_URL;
         private const string CLIENT_KEY = "<client-id>";
         private const string CLIENT_SECRET = "<client-secret>";
         private const string AUTH_SCOPES = "openid email profile offline_access firestation-api";

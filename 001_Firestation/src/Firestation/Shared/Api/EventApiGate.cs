@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using LorneVex.Core.Mobile.Implementations;
 using LorneVex.Core.Mobile.Interfaces;
 using LorneVex.Core.Mobile.Models;
-using Firestation.Shared.Models.Services;
 using Firestation.Shared.Observables;
 using LorneVex.Core.Mobile.Observables;
 

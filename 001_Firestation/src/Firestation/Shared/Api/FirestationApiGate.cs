@@ -1,10 +1,8 @@
 using Firestation.Shared.Observables;
 using Newtonsoft.Json;
-using LorneVex.Core.Mobile.Dependencies;
 using LorneVex.Core.Mobile.Implementations;
 using LorneVex.Core.Mobile.Interfaces;
 using LorneVex.Core.Mobile.Models;
-using Firestation.Shared.Models.Services;
 using LorneVex.Core.Mobile.Observables;
 using System;
 using System.Net;

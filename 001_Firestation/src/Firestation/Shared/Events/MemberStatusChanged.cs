@@ -6,7 +6,7 @@ namespace Firestation.Shared.Events
 {
     public class MemberStatusChanged : Event
     {
-        public MemberStatusChanged(string entityId, long accountId)
+        public MemberStatusChanged(string entityId, long accountId = 0)
         {
             EventId = NewId.NextGuid().ToString();
             EntityId = entityId;

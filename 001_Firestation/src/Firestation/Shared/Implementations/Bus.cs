@@ -58,8 +58,8 @@ namespace Firestation.Shared.Implementations
                 return await _eventApiGate.PublishEvent(e);
             });
 
-            // "AlarmAppeared" events go only to the server and are never kept locally.
-            if (@event.EventId != "AlarmAppeared")
+            // AlarmAppeared events go only to the server and are never kept locally.
+            if (@event.EventType != "AlarmAppeared")
             {
                 try
                 {

@@ -1,7 +1,6 @@
 using Android.Content;
 using Android.Database.Sqlite;
 using Android.OS;
-using Firestation.Shared.Api.Responses;
 using Firestation.Shared.Events;
 using Firestation.Shared.Interfaces;
 using Firestation.Shared.Models;

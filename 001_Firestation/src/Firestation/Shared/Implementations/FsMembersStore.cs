@@ -1,6 +1,5 @@
 using Android.Content;
 using Android.Database;
-using Firestation.Shared.Api.Responses;
 using Firestation.Shared.Events;
 using Firestation.Shared.Interfaces;
 using Firestation.Shared.Models;

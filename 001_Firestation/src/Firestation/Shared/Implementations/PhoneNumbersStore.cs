@@ -1,4 +1,3 @@
-using Firestation.Shared.Api.Responses;
 using Firestation.Shared.Events;
 using Firestation.Shared.Interfaces;
 using Firestation.Shared.Models;

@@ -5,6 +5,7 @@ using Android.Support.V7.Widget;
 using Firestation.Shared;
 using Firestation.Shared.Commands;
 using LorneVex.Core.Mobile.Interfaces;
+using Firebrigade.App.Android.Helpers;
 
 namespace Firebrigade.App.Android.Adapters
 {

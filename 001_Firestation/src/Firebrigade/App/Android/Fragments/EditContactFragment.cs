@@ -1,13 +1,13 @@
 using Android.Telephony;
 using Android.Views;
 using Android.Widget;
-using Firebrigade.App.Views;
 using Firestation.Shared.Commands;
 using Firestation.Shared.Extensions;
 using Firestation.Shared.Models;
 using LorneVex.Core.Mobile.Interfaces;
 using System;
 using AppResource = Firebrigade.App.Android.Resource;
+using LightInject;
 
 namespace Firebrigade.App.Android.Fragments
 {

@@ -14,6 +14,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Firebrigade.App.Android.Helpers;
+using LightInject;
 
 namespace Firebrigade.App.Android.Fragments
 {

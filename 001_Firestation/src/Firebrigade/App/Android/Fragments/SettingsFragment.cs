@@ -18,6 +18,7 @@ using LorneVex.Core.Mobile.Interfaces;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using LightInject;
 
 namespace Firebrigade.App.Android.Fragments
 {

@@ -10,6 +10,7 @@ using Firestation.App.Android;
 using Plugin.InAppBilling.Abstractions;
 using LorneVex.Core.Mobile.Interfaces;
 using LorneVex.Core.Mobile.Observables;
+using LightInject;
 
 namespace Firebrigade.App.Android.Fragments
 {

@@ -6,7 +6,6 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using Firebrigade.App.Models;
 using Firestation.Shared.Commands;
 using Firestation.Shared.Implementations;
 using Firestation.Shared.Models;
@@ -16,7 +15,6 @@ using System.Linq;
 using Android.Support.V4.App;
 using static Android.Support.V4.App.NotificationCompat;
 using Android.Graphics;
-using Firebrigade.App.Android.Activities;
 
 namespace Firebrigade.App.Android.Helpers
 {

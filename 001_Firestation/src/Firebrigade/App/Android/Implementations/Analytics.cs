@@ -46,7 +46,7 @@ namespace Firebrigade.App.Android.Implementations
             {
                 // The .NET exception is wrapped as a Java Throwable so Crashlytics can record it.
                 // A failure here is only logged.
-                CrashlyticsKit.Crashlytics.Instance.RecordException(Java.Lang.Throwable.FromException(ex));
+                Bindings.CrashlyticsKit.Crashlytics.Instance.RecordException(Java.Lang.Throwable.FromException(ex));
             }
             catch(System.Exception e)
             {
@@ -60,7 +60,7 @@ namespace Firebrigade.App.Android.Implementations
             // defaults to 1.
             currency = currency ?? Currency.GetInstance(Locale.Default).CurrencyCode;
             // This call has no try block, so an exception from Answers reaches the caller.
-            AnswersKit.Answers.Instance.LogPurchase(price, currency, success, itemName, itemType, itemId);
+            Bindings.AnswersKit.Answers.Instance.LogPurchase(price, currency, success, itemName, itemType, itemId);
         }
 
 
@@ -79,7 +79,7 @@ namespace Firebrigade.App.Android.Implementations
         {
             try
             {
-                AnswersKit.Answers.Instance.LogCustom(eventName, new Dictionary<string, object>
+                Bindings.AnswersKit.Answers.Instance.LogCustom(eventName, new Dictionary<string, object>
                 {
                     { "Category", category },
                     { "Priority", priority },

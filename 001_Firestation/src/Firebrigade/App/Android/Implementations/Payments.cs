@@ -174,7 +174,7 @@ namespace Firebrigade.App.Android.Implementations
         /// Checking the products
         /// </summary>
         /// <returns>The products async.</returns>
-        public async Task<(string productId, DateTime payedToTime, InAppBillingPurchase purchase)> CheckProducts()
+        public async Task<(string Products, DateTime Date, InAppBillingPurchase PurchasedRemAds)> CheckProducts()
         {
             var billing = CrossInAppBilling.Current;
             try

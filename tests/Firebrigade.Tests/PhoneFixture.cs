@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using Android.Runtime;
+using Firestation.Stub.Server;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -8,15 +10,18 @@ using Xunit;
 namespace Firebrigade.Tests
 {
     /// <summary>
-    /// A fresh phone for each test: its own data folder, the app installed, the backend pointed at
-    /// a closed local port unless a test starts one.
+    /// A fresh phone for each test: its own data folder and the app installed. One backend
+    /// replacement serves the whole run on a free loopback port; the API settings point at it.
     /// </summary>
     public abstract class PhoneTest : IDisposable
     {
+        protected static readonly WebApplication Server = Program.Start();
+        protected static readonly string ServerUrl = Program.BaseAddress(Server);
+
         static PhoneTest()
         {
-            if (Environment.GetEnvironmentVariable("FIRESTATION_API_URL") == null)
-                Environment.SetEnvironmentVariable("FIRESTATION_API_URL", "http://127.0.0.1:9/");
+            Environment.SetEnvironmentVariable("FIRESTATION_API_URL", ServerUrl);
+            Environment.SetEnvironmentVariable("FIRESTATION_AUTH_URL", ServerUrl);
         }
 
         protected PhoneTest()

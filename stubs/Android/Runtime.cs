@@ -58,19 +58,21 @@ namespace Android.Runtime
             lock (_queue) _queue.Add((Now + Math.Max(0, delayMs), _seq++, action));
         }
 
-        /// <summary>Runs what is due on the main thread, including what those actions post.</summary>
-        public static void RunPending()
+        /// <summary>Runs what is due on the main thread, including what those actions post; true when anything ran.</summary>
+        public static bool RunPending()
         {
+            var ran = false;
             while (true)
             {
                 (long due, long seq, Action action) next;
                 lock (_queue)
                 {
                     var due = _queue.Where(q => q.due <= Now).OrderBy(q => q.due).ThenBy(q => q.seq).ToList();
-                    if (due.Count == 0) return;
+                    if (due.Count == 0) return ran;
                     next = due[0];
                     _queue.Remove(next);
                 }
+                ran = true;
                 next.action();
             }
         }
@@ -102,9 +104,14 @@ namespace Android.Runtime
             var type = intent.ComponentType;
             if (type == null || !typeof(Activity).IsAssignableFrom(type))
             {
-                Print($"[intent] {intent}");
-                if (requestCode >= 0) Activities.LastOrDefault()?.DeliverResult(requestCode, Result.Canceled, null);
+                OpenOtherApp(from as Activity, intent, requestCode);
                 return;
+            }
+            if (intent.Flags.HasFlag(ActivityFlags.ClearTop))
+            {
+                var index = Activities.FindIndex(a => a.GetType() == type && !a.IsFinishing);
+                if (index >= 0)
+                    foreach (var above in Activities.Skip(index).Reverse().ToList()) above.Finish();
             }
             var previous = TopActivity;
             var activity = (Activity)Activator.CreateInstance(type);
@@ -145,6 +152,45 @@ namespace Android.Runtime
             }
         }
 
+        private static (Activity caller, int requestCode)? _pick;
+
+        /// <summary>
+        /// Another app's screen: the contact picker shows the address book and waits for `pick N`; the
+        /// do-not-disturb settings grant access, as the user would there; other intents are printed.
+        /// </summary>
+        private static void OpenOtherApp(Activity caller, Intent intent, int requestCode)
+        {
+            Print($"[intent] {intent}");
+            if (intent.Action == Intent.ActionPick && caller != null)
+            {
+                _pick = (caller, requestCode);
+                var contacts = ContentResolver.Contacts;
+                Print(contacts.Count == 0 ? "[contacts] the address book is empty" : string.Join("\n", contacts.Select((c, i) => $"[contacts] {i + 1}: {c.Name} {c.Number}")));
+                return;
+            }
+            if (intent.Action == Android.Provider.Settings.ActionNotificationPolicyAccessSettings)
+            {
+                ((NotificationManager)Application.GetSystemService(Context.NotificationService)).IsNotificationPolicyAccessGranted = true;
+                Print("[settings] do-not-disturb access granted");
+                var top = TopActivity;
+                top?.PerformPause();
+                top?.PerformResume();
+                return;
+            }
+            if (requestCode >= 0) caller?.DeliverResult(requestCode, Result.Canceled, null);
+        }
+
+        /// <summary>The user picks contact N (from 1) in the contact picker.</summary>
+        public static void AnswerPick(int n)
+        {
+            if (_pick == null) throw new ArgumentException("No contact picker is open.");
+            if (n < 1 || n > ContentResolver.Contacts.Count) throw new ArgumentException($"No contact {n}.");
+            var (caller, requestCode) = _pick.Value;
+            _pick = null;
+            var data = new Intent { Data = Android.Net.Uri.Parse($"{Android.Provider.ContactsContract.Contacts.ContentUri}/{n}") };
+            caller.DeliverResult(requestCode, Result.Ok, data);
+        }
+
         internal static void Remove(Activity activity)
         {
             Activities.Remove(activity);
@@ -157,6 +203,8 @@ namespace Android.Runtime
             Activities.Clear();
             Services.Clear();
             GrantedPermissions.Clear();
+            ContentResolver.Contacts.Clear();
+            _pick = null;
             Application = null;
             Offline = false;
             Now = 0;

@@ -106,7 +106,8 @@ namespace Android.Support.V4.App
             var fragment = (Fragment)Activator.CreateInstance(type);
             fragment.Id = id;
             SupportFragmentManager.Fragments.Add(fragment);
-            var view = fragment.PerformCreate(this, parent);
+            // As the support library does for fragments from a layout, OnCreateView gets no container.
+            var view = fragment.PerformCreate(this, null);
             if (view != null && view.Id == -1) view.Id = id;
             return view;
         }

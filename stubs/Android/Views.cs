@@ -240,8 +240,10 @@ namespace Android.Views
         public View GetChildAt(int index) => index >= 0 && index < _children.Count ? _children[index] : null;
 
         public virtual void AddView(View child) => AddView(child, child.LayoutParameters);
+        /// <summary>A view that is already this group's child stays where it is.</summary>
         public virtual void AddView(View child, LayoutParams lp)
         {
+            if (child.Parent == this) return;
             if (child.Parent != null) throw new Java.Lang.IllegalStateException("The specified child already has a parent.");
             child.LayoutParameters = lp;
             child.Parent = this;

@@ -39,3 +39,31 @@ namespace Firebrigade.Tests
         }
     }
 }
+
+namespace Firebrigade.Tests
+{
+    using System.Text;
+    using Firebrigade.Device;
+
+    /// <summary>Drives the phone as the REPL does: start, commands, and what the screen shows.</summary>
+    public abstract class PhoneHostTest : PhoneTest
+    {
+        private readonly StringBuilder _output = new StringBuilder();
+        protected readonly PhoneHost Host;
+
+        protected PhoneHostTest()
+        {
+            Host = new PhoneHost(line => _output.AppendLine(line));
+        }
+
+        /// <summary>Runs commands and returns what the phone printed for them.</summary>
+        protected string Run(params string[] commands)
+        {
+            _output.Clear();
+            foreach (var command in commands) Host.Execute(command);
+            return _output.ToString();
+        }
+
+        protected string Screen() => Host.Screen();
+    }
+}

@@ -65,5 +65,8 @@ namespace Firebrigade.Tests
         }
 
         protected string Screen() => Host.Screen();
+
+        /// <summary>The running app's container scope.</summary>
+        protected static LightInject.Scope AppScope => Firebrigade.App.Android.App.ContainerScope;
     }
 }

@@ -430,8 +430,7 @@ namespace Firebrigade.App.Android {
                                 Phone = phone,
                             };
 
-                            PhoneNumberStore.Set(contact);
-                            LoadPhoneList();
+                            _onContactPick?.Invoke(contact);
                         }
                     }
                 }

@@ -87,9 +87,9 @@ namespace Firestation.Shared.Implementations
                     {
                         if (number.Id <= 0)
                         {
-                            // On insert the result is the library's insert return value, not the
-                            // row id.
-                            result = db.Insert(number);
+                            // On insert the result is the new row's id, which the library sets on
+                            // the number.
+                            result = db.Insert(number) == 1 ? number.Id : 0;
 
                             if (dbHelper.PublishEvents && result > 0)
                             {

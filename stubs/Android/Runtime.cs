@@ -204,6 +204,7 @@ namespace Android.Runtime
             Services.Clear();
             GrantedPermissions.Clear();
             ContentResolver.Contacts.Clear();
+            Android.Media.MediaPlayer.Players.Clear();
             _pick = null;
             Application = null;
             Offline = false;

@@ -140,7 +140,9 @@ namespace Firebrigade.Device
 
         private void Type(string id, string text)
         {
-            if (!(FindShown(id, 0) is EditText field)) throw new ArgumentException($"{id} is not a text field.");
+            var view = FindShown(id, 0);
+            if (view is NumberPicker picker) { picker.Value = int.Parse(text, CultureInfo.InvariantCulture); return; }
+            if (!(view is EditText field)) throw new ArgumentException($"{id} is not a text field.");
             field.Text = text;
         }
 
@@ -207,6 +209,15 @@ namespace Firebrigade.Device
             foreach (var n in notifications.Shown) text.AppendLine($"-- notification {n.Key}: {n.Value}");
             foreach (var service in Phone.Services.Where(s => s.ForegroundNotification != null))
                 text.AppendLine($"-- foreground service {service.GetType().Name}: {service.ForegroundNotification}");
+            var audio = (Android.Media.AudioManager)Phone.Application.GetSystemService(Context.AudioService);
+            var power = (Android.OS.PowerManager)Phone.Application.GetSystemService(Context.PowerService);
+            var keyguard = (KeyguardManager)Phone.Application.GetSystemService(Context.KeyguardService);
+            var vibrator = (Android.OS.Vibrator)Phone.Application.GetSystemService(Context.VibratorService);
+            var playing = Android.Media.MediaPlayer.Players.Where(p => p.IsPlaying).Select(p => p.Sound + (p.Looping ? " (looping)" : "")).ToList();
+            text.AppendLine($"-- phone: ringer {audio.RingerMode}, music volume {audio.GetStreamVolume(Android.Media.Stream.Music)}, "
+                + $"sound {(playing.Count == 0 ? "off" : string.Join(", ", playing))}, vibrated {vibrator.Count}x, "
+                + $"wake lock {(power.Locks.Any(l => l.IsHeld) ? "held" : "off")}, keyguard {(keyguard.Disabled ? "off" : "on")}, "
+                + $"do not disturb filter {notifications.CurrentInterruptionFilter}");
             return text.ToString().TrimEnd();
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Android.Runtime;
+using LightInject;
 using Firestation.Stub.Server;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -54,6 +55,8 @@ namespace Firebrigade.Tests
         protected PhoneHostTest()
         {
             Host = new PhoneHost(line => _output.AppendLine(line));
+            Firebrigade.App.Android.AlertActivity.IsOn = false;
+            Firebrigade.App.Android.AlertActivity.IsClosed = false;
         }
 
         /// <summary>Runs commands and returns what the phone printed for them.</summary>
@@ -65,6 +68,18 @@ namespace Firebrigade.Tests
         }
 
         protected string Screen() => Host.Screen();
+
+        /// <summary>A column of the events table, oldest first, for rows of the given type or all.</summary>
+        protected static System.Collections.Generic.List<string> Events(string column, string eventType = null)
+        {
+            var values = new System.Collections.Generic.List<string>();
+            var db = AppScope.GetInstance<Firestation.Shared.SQLiteHelper>().ReadableDatabase;
+            var cursor = eventType == null
+                ? db.Query("events", new[] { column }, null, null, null, null, "id")
+                : db.Query("events", new[] { column }, "event_type = ?", new[] { eventType }, null, null, "id");
+            while (cursor.MoveToNext()) values.Add(cursor.GetString(0));
+            return values;
+        }
 
         /// <summary>The running app's container scope.</summary>
         protected static LightInject.Scope AppScope => Firebrigade.App.Android.App.ContainerScope;

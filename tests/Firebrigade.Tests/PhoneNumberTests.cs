@@ -12,14 +12,6 @@ namespace Firebrigade.Tests
 {
     public class PhoneNumberTests : PhoneHostTest
     {
-        private List<string> EventTypes()
-        {
-            var types = new List<string>();
-            var cursor = AppScope.GetInstance<SQLiteHelper>().ReadableDatabase.RawQuery("SELECT event_type FROM events ORDER BY id", null);
-            while (cursor.MoveToNext()) types.Add(cursor.GetString(0));
-            return types;
-        }
-
         [Fact]
         public void NumbersAreAddedEditedAndDeletedThroughTheFormAndTheList()
         {
@@ -35,7 +27,7 @@ namespace Firebrigade.Tests
             var screen = Screen();
             Assert.Contains("tvUName TextView \"Station\"", screen);
             Assert.DoesNotContain("Depot", screen);
-            Assert.Equal(new[] { "ContactCreated", "ContactCreated", "ContactUpdated", "ContactDeleted" }, EventTypes());
+            Assert.Equal(new[] { "ContactCreated", "ContactCreated", "ContactUpdated", "ContactDeleted" }, Events("event_type"));
         }
 
         [Fact]

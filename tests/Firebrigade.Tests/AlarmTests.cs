@@ -1,0 +1,147 @@
+using System;
+using System.Linq;
+using Android.Content;
+using Android.Runtime;
+using Firestation.Shared;
+using Firestation.Shared.Implementations;
+using Firestation.Shared.Interfaces;
+using LightInject;
+using LorneVex.Core.Mobile.Interfaces;
+using Xunit;
+
+namespace Firebrigade.Tests
+{
+    public class AlarmTests : PhoneHostTest
+    {
+        private const string Station = "+420777111222";
+
+        private void StartWithStationSaved(params (string key, object value)[] preferences)
+        {
+            var prefs = new PreferenceStore(new Context());
+            foreach (var (key, value) in preferences) prefs.SetValue(key, value);
+            Host.Start();
+            Run("tap tabPhones", "tap bAddContact", "type etName Station", $"type etPhone {Station}", "tap bAdd");
+        }
+
+        private static int AlarmScreens => Phone.Activities.Count(a => a is Firebrigade.App.Android.AlertActivity && !a.IsFinishing);
+
+        [Fact]
+        public void AnSmsFromASavedNumberRaisesOneAlarmThatTheMessagesListKeeps()
+        {
+            StartWithStationSaved();
+
+            Run("sms +420999000000 spam");
+            Assert.Equal(0, AlarmScreens);
+
+            var printed = Run($"sms {Station} \"Fire at the mill\"", "wait 2", $"sms {Station} again");
+            Assert.Equal(1, AlarmScreens);
+            var screen = Screen();
+            Assert.Contains("tvMessage TextView \"Fire at the mill\"", screen);
+            Assert.Contains("ringer Normal, music volume 15, sound alert (looping), vibrated 3x, wake lock held, keyguard off", screen);
+            Assert.Contains("[answers] Alarm", printed);
+
+            Run("tap ibClose");
+            Assert.Contains($"tvRecContact TextView \"{DateTime.Now:dd.MM.yyyy} - {Station} (Station)\"", Screen());
+            Assert.Contains("tvRecContent TextView \"Fire at the mill\"", Screen());
+        }
+
+        [Fact]
+        public void YesSilencesSendsThePositiveAnswerAndPublishesTheStatusWithEachFix()
+        {
+            StartWithStationSaved(("user_access_token", "paired"), ("user_profile_id", 42L),
+                ("qa_phone", "+420600111222"), ("qa_message_pos", "Coming"), ("qa_message_pos_send", true));
+            Run($"sms {Station} Fire");
+
+            var printed = Run("tap bYes");
+            Assert.Contains("[sms] sent to +420600111222: Coming", printed);
+            Assert.Contains("bYes Button \"Yes\" (disabled)", Screen());
+            Assert.Contains("ringer Vibrate, music volume 5, sound off", Screen());
+
+            Run("gps 49.5 17.25");
+            var statuses = Events("data", "MemberStatusChanged");
+            Assert.Equal(2, statuses.Count);
+            Assert.Contains("\"Status\":1", statuses[0]);
+            Assert.Contains("\"GpsLat\":49.5", statuses[1]);
+        }
+
+        [Fact]
+        public void NoSendsTheNegativeAnswerAndClosesToTheMainScreen()
+        {
+            StartWithStationSaved(("qa_phone", "+420600111222"), ("qa_message_neg", "Cannot"), ("qa_message_neg_send", true));
+            Run($"sms {Station} Fire");
+
+            Assert.Contains("[sms] sent to +420600111222: Cannot", Run("tap bNo"));
+            Assert.Contains("== MainActivity", Screen());
+            Assert.Contains("sound off", Screen());
+        }
+
+        [Fact]
+        public void SilentModeRaisesTheScreenWithoutSoundOrVibration()
+        {
+            StartWithStationSaved(("silent_mode", true));
+            Run($"sms {Station} Fire", "wait 3");
+
+            Assert.Contains("sound off, vibrated 0x", Screen());
+            Assert.Contains("tvMessage TextView \"Fire\"", Screen());
+        }
+
+        [Fact]
+        public void TheAlarmStopTimeClosesTheScreen()
+        {
+            StartWithStationSaved(("alarm_stop", 1));
+            Run($"sms {Station} Fire", "wait 59");
+            Assert.Equal(1, AlarmScreens);
+
+            Run("wait 2");
+            Assert.Equal(0, AlarmScreens);
+            Assert.Contains("sound off", Screen());
+        }
+
+        [Fact]
+        public void TheTestAlarmComesBackFromTheOwnNumberAndRemovesOnlyTheTestContact()
+        {
+            StartWithStationSaved();
+
+            Run("tap tabSettings", $"type etAlarmTestNumber {Phone.OwnNumber}", "tap bAlarmTestText");
+
+            Assert.Contains("tvMessage TextView \"Test alarm\"", Screen());
+            var numbers = AppScope.GetInstance<IPhoneNumbersStore>().Get();
+            Assert.Equal(new[] { Station }, numbers.Select(n => n.Phone));
+        }
+
+        [Fact]
+        public void MessagesListNewestFirstAndDeletingTheLastShowsThePromoAgain()
+        {
+            StartWithStationSaved();
+            Run($"sms {Station} First", "tap ibClose");
+            Firebrigade.App.Android.AlertActivity.IsClosed = false;
+            Run($"sms {Station} Second", "tap ibClose");
+
+            var screen = Screen();
+            Assert.True(screen.IndexOf("\"Second\"") < screen.IndexOf("\"First\""));
+            Run("tap bDelete 1", "tap bDelete 1");
+            Assert.Contains("tvPromo", Screen());
+        }
+
+        [Fact]
+        public void StoredAlarmDatesAreReadInEachFormTheyWereWrittenIn()
+        {
+            var scope = new Firebrigade.App.Android.AndroidContainerSetup(new Context()).CreateContainer().BeginScope();
+            var db = scope.GetInstance<SQLiteHelper>().WritableDatabase;
+            foreach (var date in new[] { "1136214245000", "Mon Jan 02 15:04:05 2006", "2006-01-02", "yesterday" })
+            {
+                var values = new ContentValues();
+                values.Put("date", date);
+                values.Put("message", date);
+                db.Insert("alarms", null, values);
+            }
+
+            var dates = scope.GetInstance<IAlarmsStore>().Get().ToDictionary(a => a.Message, a => a.Date);
+
+            Assert.Equal(DateTimeOffset.FromUnixTimeMilliseconds(1136214245000), dates["1136214245000"]);
+            Assert.Equal(new DateTime(2006, 1, 2, 15, 4, 5), dates["Mon Jan 02 15:04:05 2006"].DateTime);
+            Assert.Equal(new DateTime(2006, 1, 2), dates["2006-01-02"].LocalDateTime.Date);
+            Assert.True(DateTimeOffset.Now - dates["yesterday"] < TimeSpan.FromMinutes(1));
+        }
+    }
+}

@@ -94,10 +94,11 @@ namespace Firebrigade.App.Android.Fragments
             rbRing3.Tag = 2;
             rbRing3.Click += (a, b) => SetRingAlarm(2);
             ibPlayRing.Click += (a, b) => PlayAlarm();
-            // Silent mode only forces vibration and sound off, or back on, through their own
-            // handlers, which save them. Silent mode's own state is not saved here.
+            // Silent mode forces vibration and sound off, or back on, through their own
+            // handlers, which save them.
             cbSilentMode.CheckedChange += (v, arg) =>
             {
+                _preferences.SetValue("silent_mode", arg.IsChecked);
                 cbVibration.Enabled = !arg.IsChecked;
                 cbSound.Enabled = !arg.IsChecked;
                 cbVibration.Checked = !arg.IsChecked;
@@ -206,9 +207,8 @@ namespace Firebrigade.App.Android.Fragments
 
             if (rgAlarms.ChildCount > 3 || availableAlarms.Count() > 0)
             {
-                // Each removal shifts the later children down by one while i still goes up, so not
-                // every extra row is removed in a single pass.
-                for (int i = 3; i < rgAlarms.ChildCount; i++)
+                // From the last row down, so each removal leaves the rows still to remove in place.
+                for (int i = rgAlarms.ChildCount - 1; i >= 3; i--)
                 {
                     var v = rgAlarms.GetChildAt(i);
                     rgAlarms.RemoveView(v);

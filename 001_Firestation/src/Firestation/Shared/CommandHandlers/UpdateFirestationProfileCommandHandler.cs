@@ -24,6 +24,7 @@ namespace Firestation.Shared.CommandHandlers
             var profile = new FirestationProfile
             {
                 Id = command.Id,
+                EntityId = _store.Get(command.Id)?.EntityId,
                 Name = command.Name,
                 Address = command.Address,
                 GpsLat = command.GpsLat,

@@ -3,13 +3,12 @@ using SQLite;
 namespace Firestation.Shared.Models
 {
     /// <summary>
-    /// The primary key is not auto-incremented, so Id must be set by the caller and a repeated Id
-    /// clashes on insert.
+    /// Zero or below means not yet saved; the store inserts it and the database gives it its Id.
     /// </summary>
     [Table("fs_members")]
     public class FsMember
     {
-        [PrimaryKey]
+        [PrimaryKey, AutoIncrement]
         [Column("id")]
         public long Id { get; set; }
 

@@ -197,7 +197,8 @@ namespace Firestation.Stub.Server
 
         private static void MapApi(WebApplication app)
         {
-            app.MapGet("/time", () => JsonBody(new Dictionary<string, object> { ["TimestampMs"] = State.NowMs() }));
+            app.MapGet("/time", (State state) => state.TimeDown ? Results.StatusCode(503)
+                : JsonBody(new Dictionary<string, object> { ["TimestampMs"] = State.NowMs() + state.TimeSkewMs }));
 
             // Body: JSON array of EventDbModel. Each EventId is stored once, under the caller.
             app.MapPost("/event", async (HttpRequest req, State state) =>

@@ -107,6 +107,11 @@ namespace Firestation.Stub.Server
         public long AccessTokenLifetimeSeconds { get; }
         public long CodeLifetimeSeconds { get; }
 
+        /// <summary>For tests of the client's clock handling: how far GET time runs ahead of this
+        /// machine's clock (ms), and whether GET time fails (503).</summary>
+        public long TimeSkewMs { get; set; }
+        public bool TimeDown { get; set; }
+
         public State(string usersJson, long accessTokenLifetimeSeconds, long codeLifetimeSeconds)
         {
             AccessTokenLifetimeSeconds = accessTokenLifetimeSeconds;

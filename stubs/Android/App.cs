@@ -92,7 +92,6 @@ namespace Android.App
         public bool IsDestroyed { get; private set; }
         public View ContentView { get; private set; }
         public virtual LayoutInflater LayoutInflater => _inflater ?? (_inflater = new LayoutInflater(this));
-        public override Android.Content.Res.Resources Resources => base.Resources;
 
         /// <summary>The dialogs this activity shows, newest last.</summary>
         public List<Dialog> Dialogs { get; } = new List<Dialog>();
@@ -168,11 +167,10 @@ namespace Android.App
         {
             if (IsFinishing) return;
             IsFinishing = true;
-            // Finishing during OnCreate ends the activity once OnCreate returns, as on Android.
-            if (Phone.Activities.Contains(this) && ContentViewSet) Phone.Post(FinishNow);
+            // As on Android the activity ends after the current work on the main thread; finishing
+            // during OnCreate ends it once OnCreate returns.
+            if (Phone.Activities.Contains(this)) Phone.Post(FinishNow);
         }
-
-        private bool ContentViewSet => true;
 
         private void FinishNow()
         {

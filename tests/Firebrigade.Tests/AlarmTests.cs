@@ -43,6 +43,10 @@ namespace Firebrigade.Tests
             Run("tap ibClose");
             Assert.Contains($"tvRecContact TextView \"{DateTime.Now:dd.MM.yyyy} - {Station} (Station)\"", Screen());
             Assert.Contains("tvRecContent TextView \"Fire at the mill\"", Screen());
+
+            Run($"sms {Station} \"Second fire\"");
+            Assert.Equal(1, AlarmScreens);
+            Assert.Contains("tvMessage TextView \"Second fire\"", Screen());
         }
 
         [Fact]
@@ -95,6 +99,10 @@ namespace Firebrigade.Tests
             Run("wait 2");
             Assert.Equal(0, AlarmScreens);
             Assert.Contains("sound off", Screen());
+
+            Run($"sms {Station} Second");
+            Assert.Equal(1, AlarmScreens);
+            Assert.Contains("tvMessage TextView \"Second\"", Screen());
         }
 
         [Fact]
@@ -114,11 +122,10 @@ namespace Firebrigade.Tests
         {
             StartWithStationSaved();
             Run($"sms {Station} First", "tap ibClose");
-            Firebrigade.App.Android.AlertActivity.IsClosed = false;
             Run($"sms {Station} Second", "tap ibClose");
 
             var screen = Screen();
-            Assert.True(screen.IndexOf("\"Second\"") < screen.IndexOf("\"First\""));
+            Assert.InRange(screen.IndexOf("\"Second\""), 0, screen.IndexOf("\"First\""));
             Run("tap bDelete 1", "tap bDelete 1");
             Assert.Contains("tvPromo", Screen());
         }

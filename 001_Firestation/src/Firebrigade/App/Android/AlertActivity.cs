@@ -170,8 +170,8 @@ namespace Firebrigade.App.Android
 
         void Init()
         {
-            // Guards against a second alarm screen while one is showing; IsOn is reset only by
-            // CloseAll.
+            // Guards against a second alarm screen while one is showing; IsOn is reset by CloseAll
+            // and by the alarm-stop timeout.
             if (IsOn)
             {
                 Finish();
@@ -206,7 +206,13 @@ namespace Firebrigade.App.Android
             {
                 // The alarm_stop preference is in minutes, e.g. 5 closes the screen after 300000
                 // ms; 0 or less disables the timeout.
-                new Handler().PostDelayed(() => RunOnUiThread(Finish), stopTime * 60000);
+                new Handler().PostDelayed(() => RunOnUiThread(() =>
+                {
+                    // A screen already closed by its buttons leaves the guard to a later alarm.
+                    if (IsFinishing) return;
+                    IsOn = false;
+                    Finish();
+                }), stopTime * 60000);
             }
 
             try
@@ -439,8 +445,8 @@ namespace Firebrigade.App.Android
 
         void CloseAll()
         {
-            // IsClosed makes the next start of this activity return to the main screen instead of
-            // alarming.
+            // IsClosed makes the next relaunch of this activity return to the main screen instead of
+            // alarming; SmsReceiver clears it for a new alarm.
             IsOn = false;
             IsClosed = true;
 

@@ -25,6 +25,7 @@ namespace Firebrigade.App.Android
             if (App.ContainerScope.GetInstance<IPhoneNumbersStore>().GetByPhone(phone) == null)
                 return;
 
+            AlertActivity.IsClosed = false;
             var alert = new Intent(context, typeof(AlertActivity));
             alert.AddFlags(ActivityFlags.NewTask);
             alert.PutExtra("message", string.Concat(messages.Select(m => m.MessageBody)));

@@ -27,7 +27,7 @@ namespace Firebrigade.Examples.Controls
             }
             pager.Layout(0, 0, 1000, 1600);
 
-            var tabs = new HostedSwipeyTabsView(context);
+            var tabs = new SwipeyTabsView(context, null);
             tabs.SetViewPager(pager);
             tabs.SetAdapter(new TitleTabsAdapter(context, Titles));
             Show("bound to the pager", pager, tabs);
@@ -65,39 +65,15 @@ namespace Firebrigade.Examples.Controls
             scrollView.ScrollBy(0, -750);
         }
 
-        /// <summary>Lays the strip out as the next frame would, then prints each tab's left edge and highlight.</summary>
-        private static void Show(string step, ViewPager pager, HostedSwipeyTabsView tabs)
+        /// <summary>Measures and lays the strip out as the next frame would, then prints each tab's left edge and highlight.</summary>
+        private static void Show(string step, ViewPager pager, SwipeyTabsView tabs)
         {
-            tabs.MeasureAndLayout(1000, 100);
+            tabs.Measure(MeasureSpec.MakeMeasureSpec(1000, MeasureSpecMode.Exactly), MeasureSpec.MakeMeasureSpec(100, MeasureSpecMode.AtMost));
+            tabs.Layout(0, 0, tabs.MeasuredWidth, tabs.MeasuredHeight);
             var described = Enumerable.Range(0, tabs.ChildCount)
                 .Select(index => (TitleTab)tabs.GetChildAt(index))
                 .Select(tab => $"{tab.Text} {tab.Left} ({tab.HighlightPercentage}%)");
             Console.WriteLine($"{step,-22} page {pager.CurrentItem} scrollX {pager.ScrollX,4}: {string.Join(", ", described)}");
-        }
-    }
-
-    /// <summary>
-    /// SwipeyTabsView declares OnSizeChanged, onMeasure and onLayout with `new`, so the virtual
-    /// measure and layout calls of the stand-in View do not reach them; this plays the host's pass.
-    /// </summary>
-    public class HostedSwipeyTabsView : SwipeyTabsView
-    {
-        public HostedSwipeyTabsView(Context context) : base(context, null, 0)
-        {
-        }
-
-        public void MeasureAndLayout(int width, int maximumHeight)
-        {
-            onMeasure(MeasureSpec.MakeMeasureSpec(width, MeasureSpecMode.Exactly), MeasureSpec.MakeMeasureSpec(maximumHeight, MeasureSpecMode.AtMost));
-            int oldWidth = Width;
-            int oldHeight = Height;
-            Layout(0, 0, MeasuredWidth, MeasuredHeight);
-            bool changed = Width != oldWidth || Height != oldHeight;
-            if (changed)
-            {
-                OnSizeChanged(Width, Height, oldWidth, oldHeight);
-            }
-            onLayout(changed, 0, 0, Width, Height);
         }
     }
 

@@ -45,7 +45,9 @@ namespace Android.Content
         public string GetString(int resId) => Resources.GetString(resId);
         public string GetString(int resId, params object[] args) => string.Format(Resources.GetString(resId), args);
 
-        public TypedArray ObtainStyledAttributes(Android.Util.IAttributeSet set, int[] attrs, int defStyleAttr, int defStyleRes) => new TypedArray();
+        /// <summary>Android reads attrs.length, so a null array throws.</summary>
+        public TypedArray ObtainStyledAttributes(Android.Util.IAttributeSet set, int[] attrs, int defStyleAttr, int defStyleRes) =>
+            attrs == null ? throw new System.NullReferenceException("attrs") : new TypedArray();
 
         public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => SharedPreferences.Open(name);
 

@@ -61,8 +61,19 @@ namespace Android.Media
         public RingerMode RingerMode
         {
             get => _ringerMode;
-            set { _ringerMode = value; Phone.Print($"[audio] ringer {value}"); }
+            set
+            {
+                // From Android 7 on, entering or leaving silent mode needs do-not-disturb access.
+                var nm = (Android.App.NotificationManager)Phone.Application?.GetSystemService(Context.NotificationService);
+                if (Phone.Sdk >= 24 && (value == RingerMode.Silent) != (_ringerMode == RingerMode.Silent) && nm?.IsNotificationPolicyAccessGranted != true)
+                    throw new Java.Lang.SecurityException("Not allowed to change Do Not Disturb state");
+                _ringerMode = value;
+                Phone.Print($"[audio] ringer {value}");
+            }
         }
+
+        /// <summary>The phone's own ringer switch, which needs no access.</summary>
+        public void SwitchRinger(RingerMode mode) { _ringerMode = mode; Phone.Print($"[audio] ringer {mode}"); }
 
         public int GetStreamMaxVolume(Stream stream) => 15;
         public int GetStreamVolume(Stream stream) => _volumes.TryGetValue(stream, out var v) ? v : 0;

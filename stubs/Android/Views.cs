@@ -211,6 +211,9 @@ namespace Android.Views
         public void Invalidate() { }
         public void SetWillNotDraw(bool willNotDraw) { }
         public void SetFadingEdgeLength(int length) { }
+        // Read when Android draws the fading edges; nothing is drawn here.
+        protected virtual float LeftFadingEdgeStrength => 0f;
+        protected virtual float RightFadingEdgeStrength => 0f;
 
         public virtual void ScrollTo(int x, int y)
         {

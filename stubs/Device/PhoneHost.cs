@@ -26,7 +26,7 @@ namespace Firebrigade.Device
     {
         public const string Help =
             "Commands: screen | tap ID [ROW] | type ID TEXT | menu ID | nav | back | dialog yes|no|ID | sms FROM TEXT |\n" +
-            "          gps LAT LNG | contact NAME NUMBER | pick N | file PATH | offline on|off | stations | wait SECONDS | quit";
+            "          gps LAT LNG | contact NAME NUMBER | pick N | file PATH | ringer silent|vibrate|normal | offline on|off | stations | wait SECONDS | quit";
 
         private readonly Action<string> _print;
 
@@ -76,6 +76,7 @@ namespace Firebrigade.Device
                     case "contact": ContentResolver.Contacts.Add((string.Join(" ", args.Take(args.Length - 1)), args.Last())); _print($"[contacts] {ContentResolver.Contacts.Count}: {string.Join(" ", args)}"); break;
                     case "pick": Phone.AnswerPick(int.Parse(args[0])); break;
                     case "file": Plugin.FilePicker.CrossFilePicker.Answer(args.Length > 0 ? string.Join(" ", args) : null); break;
+                    case "ringer": ((Android.Media.AudioManager)Phone.Application.GetSystemService(Context.AudioService)).SwitchRinger((Android.Media.RingerMode)Enum.Parse(typeof(Android.Media.RingerMode), args[0], true)); break;
                     case "offline": Phone.Offline = args[0] == "on"; _print($"[phone] {(Phone.Offline ? "offline" : "online")}"); break;
                     case "stations": Top.GetType().GetMethod("ShowFirestationsScreen").Invoke(Top, null); break;
                     case "wait": Phone.Wait((long)(double.Parse(args[0], CultureInfo.InvariantCulture) * 1000)); break;

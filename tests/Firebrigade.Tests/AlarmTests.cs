@@ -39,8 +39,10 @@ namespace Firebrigade.Tests
             Assert.Contains("tvMessage TextView \"Fire at the mill\"", screen);
             Assert.Contains("ringer Normal, music volume 15, sound alert (looping), vibrated 3x, wake lock held, keyguard off", screen);
             Assert.Contains("[answers] Alarm", printed);
+            Assert.IsType<Firebrigade.App.Android.AlertActivity>(Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity);
 
             Run("tap ibClose");
+            Assert.Contains("keyguard on", Screen());
             Assert.Contains($"tvRecContact TextView \"{DateTime.Now:dd.MM.yyyy} - {Station} (Station)\"", Screen());
             Assert.Contains("tvRecContent TextView \"Fire at the mill\"", Screen());
 
@@ -66,6 +68,9 @@ namespace Firebrigade.Tests
             Assert.Equal(2, statuses.Count);
             Assert.Contains("\"Status\":1", statuses[0]);
             Assert.Contains("\"GpsLat\":49.5", statuses[1]);
+
+            Run("tap ibClose", "gps 50.1 14.4");
+            Assert.Equal(2, Events("data", "MemberStatusChanged").Count);
         }
 
         [Fact]
@@ -98,11 +103,37 @@ namespace Firebrigade.Tests
 
             Run("wait 2");
             Assert.Equal(0, AlarmScreens);
-            Assert.Contains("sound off", Screen());
+            var silenced = Screen();
+            Assert.Contains("ringer Vibrate, music volume 5, sound off", silenced);
+            Run("wait 3");
+            Assert.Equal(silenced, Screen());
 
             Run($"sms {Station} Second");
             Assert.Equal(1, AlarmScreens);
             Assert.Contains("tvMessage TextView \"Second\"", Screen());
+        }
+
+        [Fact]
+        public void TheUsersDoNotDisturbFilterIsPutBackAfterAnAnsweredAlarm()
+        {
+            StartWithStationSaved();
+            Run("tap tvNotDisturbGranted");
+            ((Android.App.NotificationManager)Phone.Application.GetSystemService(Context.NotificationService)).SetInterruptionFilter(Android.App.InterruptionFilter.Priority);
+
+            Run($"sms {Station} Fire");
+            Assert.Contains("do not disturb filter All", Screen());
+            Run("tap bYes", "tap ibClose");
+            Assert.Contains("do not disturb filter Priority", Screen());
+        }
+
+        [Fact]
+        public void AnAlarmScreenStartedWithoutExtrasStillRings()
+        {
+            StartWithStationSaved();
+            Phone.StartActivity(Phone.Application, new Intent(Phone.Application, typeof(Firebrigade.App.Android.AlertActivity)));
+
+            Assert.Equal(1, AlarmScreens);
+            Assert.Contains("sound alert (looping)", Screen());
         }
 
         [Fact]
@@ -133,9 +164,25 @@ namespace Firebrigade.Tests
         [Fact]
         public void StoredAlarmDatesAreReadInEachFormTheyWereWrittenIn()
         {
+            // The device's zone is not UTC.
+            Environment.SetEnvironmentVariable("TZ", "Europe/Prague");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                ReadStoredAlarmDates();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", null);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        private static void ReadStoredAlarmDates()
+        {
             var scope = new Firebrigade.App.Android.AndroidContainerSetup(new Context()).CreateContainer().BeginScope();
             var db = scope.GetInstance<SQLiteHelper>().WritableDatabase;
-            foreach (var date in new[] { "1136214245000", "Mon Jan 02 15:04:05 2006", "2006-01-02", "yesterday" })
+            foreach (var date in new[] { "1136214245000", "Mon Jan 02 15:04:05 2006", "Mon Jan 02 15:04:05 Eastern Standard Time 2006", "2006-01-02", "yesterday" })
             {
                 var values = new ContentValues();
                 values.Put("date", date);
@@ -147,8 +194,9 @@ namespace Firebrigade.Tests
 
             Assert.Equal(DateTimeOffset.FromUnixTimeMilliseconds(1136214245000), dates["1136214245000"]);
             Assert.Equal(new DateTime(2006, 1, 2, 15, 4, 5), dates["Mon Jan 02 15:04:05 2006"].DateTime);
+            Assert.Equal(new DateTimeOffset(2006, 1, 2, 15, 4, 5, TimeSpan.FromHours(-5)), dates["Mon Jan 02 15:04:05 Eastern Standard Time 2006"]);
             Assert.Equal(new DateTime(2006, 1, 2), dates["2006-01-02"].LocalDateTime.Date);
-            Assert.True(DateTimeOffset.Now - dates["yesterday"] < TimeSpan.FromMinutes(1));
+            Assert.False(dates.ContainsKey("yesterday"));
         }
     }
 }

@@ -30,6 +30,21 @@ namespace Firebrigade.Tests
         }
 
         [Fact]
+        public void AStringSetIsStoredAndABatchSubscriberKeepsWhatItWasGiven()
+        {
+            var prefs = _scope.GetInstance<LorneVex.Core.Mobile.Interfaces.IPreferenceStore>();
+            prefs.SetValue("numbers", new List<string> { "+420777000111" });
+            Assert.Equal(new[] { "+420777000111" }, prefs.GetValue<ICollection<string>>("numbers", null));
+
+            IEnumerable<string> batch = null;
+            var observable = _scope.GetInstance<EditContactObservable>();
+            observable.SubscribeBatch("test", b => batch = b);
+            observable.Notify("+420777000111", true);
+            observable.NotifyBatch();
+            Assert.Equal(new[] { "+420777000111" }, batch);
+        }
+
+        [Fact]
         public void PublishedEventIsKeptInTheEventsTable()
         {
             var contactCreated = new ContactCreated(7) { Phone = "+420777000111", Name = "Station" };

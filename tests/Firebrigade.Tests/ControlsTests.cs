@@ -16,26 +16,30 @@ namespace Firebrigade.Tests
         private readonly List<string> scrolls = new List<string>();
 
         [Fact]
-        public void DragOnATabTurnsThePageAndScrollingReachesTheCallback()
+        public void DragOnTheStripTurnsThePageAndScrollingReachesTheCallback()
         {
             var pager = new ViewPager(context);
             var pages = new SpecterPagerAdapter();
-            for (int i = 0; i < 3; i++) pages.AddView(new TextView(context), pager);
+            var first = new TextView(context);
+            for (int i = 0; i < 2; i++) pages.AddView(new TextView(context), pager);
+            Assert.Equal(0, pages.AddView(first, pager, 0));
+            Assert.Same(first, pages.GetView(0));
             pager.Layout(0, 0, 1000, 1600);
-            var tabs = new HostedTabs(context);
+            // Built as a layout inflates it, measured and laid out as the framework does.
+            var tabs = new SwipeyTabsView(context, null);
             tabs.SetViewPager(pager);
             tabs.SetAdapter(this);
-            tabs.MeasureAndLayout();
-            var first = (Tab)tabs.GetChildAt(0);
+            MeasureAndLayout(tabs);
+            var firstTab = (Tab)tabs.GetChildAt(0);
             var second = (Tab)tabs.GetChildAt(1);
-            Assert.Equal(new[] { 100, 0 }, new[] { first.Highlight, second.Highlight });
+            Assert.Equal(new[] { 100, 0 }, new[] { firstTab.Highlight, second.Highlight });
 
             foreach (var (action, x) in new[] { (MotionEventActions.Down, 800), (MotionEventActions.Move, 200), (MotionEventActions.Up, 200) })
-                second.DispatchTouchEvent(MotionEvent.Obtain(0, 0, action, x, 0, 0));
-            tabs.MeasureAndLayout();
+                tabs.DispatchTouchEvent(MotionEvent.Obtain(0, 0, action, x, 0, 0));
+            MeasureAndLayout(tabs);
 
             Assert.Equal(new[] { 1, 1000 }, new[] { pager.CurrentItem, pager.ScrollX });
-            Assert.Equal(new[] { 0, 100 }, new[] { first.Highlight, second.Highlight });
+            Assert.Equal(new[] { 0, 100 }, new[] { firstTab.Highlight, second.Highlight });
 
             var scrollView = new SpecterScrollView(context);
             scrollView.SetOnScrollChangedCallback(this);
@@ -43,26 +47,15 @@ namespace Firebrigade.Tests
             Assert.Equal(new[] { "0 300 0 0" }, scrolls);
         }
 
+        private static void MeasureAndLayout(SwipeyTabsView tabs)
+        {
+            tabs.Measure(MeasureSpec.MakeMeasureSpec(1000, MeasureSpecMode.Exactly), MeasureSpec.MakeMeasureSpec(100, MeasureSpecMode.AtMost));
+            tabs.Layout(0, 0, tabs.MeasuredWidth, tabs.MeasuredHeight);
+        }
+
         View ITabsAdapter.GetView(int position) => new Tab(context);
 
         void IOnScrollChangedCallback.OnScroll(int l, int t, int oldl, int oldt) => scrolls.Add($"{l} {t} {oldl} {oldt}");
-
-        // Plays the host's measure and layout pass on the control's `new` members.
-        private class HostedTabs : SwipeyTabsView
-        {
-            public HostedTabs(Context context) : base(context, null, 0)
-            {
-            }
-
-            public void MeasureAndLayout()
-            {
-                onMeasure(MeasureSpec.MakeMeasureSpec(1000, MeasureSpecMode.Exactly), MeasureSpec.MakeMeasureSpec(100, MeasureSpecMode.AtMost));
-                bool changed = Width != MeasuredWidth;
-                Layout(0, 0, MeasuredWidth, MeasuredHeight);
-                if (changed) OnSizeChanged(Width, Height, 0, 0);
-                onLayout(changed, 0, 0, Width, Height);
-            }
-        }
 
         private class Tab : TextView, ISwipeyTab
         {

@@ -122,8 +122,8 @@ namespace Firebrigade.Tests
             Host.Start();
             var file = new AlarmFile { Name = "horn.mp3", FilePath = Sound("horn.mp3"), AccountId = AppScope.GetInstance<Identity>().GetUserId() };
             Files.Set(file);
-            Files.Set(new AlarmFile { Name = "bell.mp3", FilePath = Sound("bell.mp3"), AccountId = file.AccountId });
-            Assert.True(file.Id > 0);
+            var bellId = Files.Set(new AlarmFile { Name = "bell.mp3", FilePath = Sound("bell.mp3"), AccountId = file.AccountId });
+            Assert.Equal(file.Id + 1L, bellId);
 
             Run("tap tabSettings", "tap rbAlarmItem");
             Assert.Equal(file.Id + 3L, Prefs.GetValue("ringtone", 0L));
@@ -164,6 +164,25 @@ namespace Firebrigade.Tests
             Run("tap tabMessages", "tap tabSettings");
             Assert.Contains("rbRing1 RadioButton \"\" [x]", Screen());
             Assert.Equal(0L, Prefs.GetValue("ringtone", -1L));
+        }
+
+        [Fact]
+        public void OnASilentPhoneWithTheChosenFileGoneThePreviewAndTheAlarmPlayTheFirstBuiltInSound()
+        {
+            Host.Start();
+            var file = new AlarmFile { Name = "horn.mp3", FilePath = Sound("horn.mp3"), AccountId = AppScope.GetInstance<Identity>().GetUserId() };
+            Files.Set(file);
+            Run("tap tabPhones", "tap bAddContact", "type etPhone +420777111222", "tap bAdd", "tap tabSettings", "tap rbAlarmItem", "ringer silent");
+            File.Delete(file.FilePath);
+
+            var output = Run("tap ibPlayRing");
+            Assert.Contains("[sound] playing alarm_fw (looping)", output);
+            Assert.Contains("[audio] Music volume 15", output);
+            Assert.Contains("[audio] Music volume 5", Run("tap ibPlayRing"));
+            Assert.Contains("ringer Silent", Screen());
+
+            Run("sms +420777111222 Fire");
+            Assert.Contains("sound alert (looping)", Screen());
         }
 
         [Fact]

@@ -51,6 +51,7 @@ namespace Firebrigade.Tests
             Assert.True(refreshed.IsOk);
             Assert.Equal(Owner, refreshed.Data.Email);
             Assert.Equal((true, false), ((await auth.ForgotPassRequest(Owner)).Data, (await auth.ForgotPassRequest("nobody@station.test")).Data));
+            Assert.True((await auth.ForgotPassRequest("jana+alarm@station.test")).Data);
 
             Assert.Equal(string.Empty, await auth.SignOut());
             Assert.Null(await auth.LoadUserInfo());
@@ -85,6 +86,7 @@ namespace Firebrigade.Tests
             Assert.Equal(-1, await members.CheckMemberWithEmail("marek@"));
             var member = new FsMember { UserId = await members.CheckMemberWithEmail("member@station.test"), FirestationProfileId = station.Id, Name = "Marek", Role = "firefighter" };
             Assert.Equal(3, member.UserId);
+            Assert.Equal(4, await members.CheckMemberWithEmail("jana+alarm@station.test"));
             Assert.True(members.AddMember(member));
             var (code, _) = await members.GetMemberCode(member.Name, member.Role, null, member.UserId);
             await Posted(_station);
@@ -121,6 +123,9 @@ namespace Firebrigade.Tests
             _station.GetInstance<MemberService>().AddMember(member);
             var confirmed = new MemberConfirmed(member.EntityId, userId) { IsConfirmed = true };
             Assert.True(await _station.GetInstance<IBus>().PublishWithImmediateSync(confirmed, _station.GetInstance<SyncManager>(), _station.GetInstance<IEventStore>()));
+            // A later change of the confirmed member keeps the confirmation.
+            member.Name = "Marek Member";
+            _station.GetInstance<IFsMembersStore>().Set(member);
             await Posted(_station);
 
             Phone.DataDir += "-second";
@@ -133,7 +138,7 @@ namespace Firebrigade.Tests
 
             var pulled = second.GetInstance<IFirestationProfileStore>().GetByEntityId(station.EntityId);
             var pulledMember = Assert.Single(second.GetInstance<IFsMembersStore>().GetFirestationMembers(pulled.Id));
-            Assert.Equal(("Lhota", member.EntityId, true), (pulled.Name, pulledMember.EntityId, pulledMember.IsConfirmed));
+            Assert.Equal(("Lhota", "Marek Member", true), (pulled.Name, pulledMember.Name, pulledMember.IsConfirmed));
             Assert.Equal(new[] { 0 }, done);
         }
 
@@ -162,6 +167,7 @@ namespace Firebrigade.Tests
             var userId = await SignIn(_station, "member@station.test", "Member123!");
             Keep(events, new FirestationUpdated(stationId, userId) { Name = "Renamed" }, 2);
             Keep(events, new FirestationCreated(stationId, userId) { Name = "First" }, 3);
+            var unknownStation = Keep(events, new FirestationUpdated(Guid.NewGuid().ToString(), userId) { Name = "Not here yet" }, 4);
             // The pass over local events runs when the server sends at least one event.
             _station.GetInstance<IBus>().Publish(new MemberStatusChanged("3", userId));
             await Posted(_station);
@@ -171,6 +177,7 @@ namespace Firebrigade.Tests
 
             Assert.Equal("Renamed", _station.GetInstance<IFirestationProfileStore>().GetByEntityId(stationId).Name);
             Assert.Contains(noAccount.EventId, events.GetLocalUnsync().Select(e => e.EventId));
+            Assert.Contains(unknownStation.EventId, events.GetLocalUnsync().Select(e => e.EventId));
             Assert.Null(_station.GetInstance<IFirestationProfileStore>().GetByEntityId(noAccount.EntityId));
         }
 

@@ -55,6 +55,11 @@ namespace Firebrigade.Tests
             Assert.True(Until(Host, () => !Screen().Contains("\"Lhota\"")));
             Assert.Contains("tvItemName TextView \"Horni Ves\"", Screen());
             Assert.Equal(new[] { "Horni Ves" }, state.PairedStations(account).Values);
+
+            // The last one unpaired: its row goes and the empty-list label shows.
+            Run("tap ibDelete 1", "dialog yes");
+            Assert.True(Until(Host, () => !Screen().Contains("\"Horni Ves\"")));
+            Assert.Contains("tvNoPairedStations TextView", Screen());
         }
 
         [Fact]

@@ -39,15 +39,15 @@ namespace LorneVex.Core.Mobile.Implementations
         public void Notify() => this.Notify(default, false);
 
         /// <summary>
-        /// Every batch subscriber gets the same queued list; the queue empties afterwards even if
-        /// no one is subscribed.
+        /// Every batch subscriber gets a copy of the queued list; the queue empties afterwards even
+        /// if no one is subscribed.
         /// </summary>
         public void NotifyBatch()
         {
             foreach (var callbackAction in _batchCallbacks.Values)
             {
-                // The list passed is the live buffer, and it is cleared right after this loop.
-                callbackAction?.Invoke(_batchData);
+                // A copy is passed, since the buffer is cleared right after this loop.
+                callbackAction?.Invoke(_batchData.ToArray());
             }
 
             _batchData.Clear();

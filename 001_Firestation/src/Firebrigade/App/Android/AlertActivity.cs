@@ -184,12 +184,11 @@ namespace Firebrigade.App.Android
             var message = extras?.GetString("message");
             var phone = extras?.GetString("phone");
 
-            // Extras are cleared after reading; with no extras message is null but this call
-            // throws before hashing.
-            extras.Clear();
+            // Extras are cleared after reading; with no extras message is null and is hashed as "".
+            extras?.Clear();
 
             // The hash of the alarm text links later status messages to this alarm.
-            _hash = HashHelper.GetSha256Hash(message);
+            _hash = HashHelper.GetSha256Hash(message ?? string.Empty);
 
             var al = new AlarmRecord
             {
@@ -211,6 +210,7 @@ namespace Firebrigade.App.Android
                     // A screen already closed by its buttons leaves the guard to a later alarm.
                     if (IsFinishing) return;
                     IsOn = false;
+                    SilentAll();
                     Finish();
                 }), stopTime * 60000);
             }
@@ -298,7 +298,8 @@ namespace Firebrigade.App.Android
                         else
                         {
                             mPlayer =
-                                global::Android.Media.MediaPlayer.Create(this, global::Android.Net.Uri.Parse(sound.FilePath));
+                                global::Android.Media.MediaPlayer.Create(this, global::Android.Net.Uri.Parse(sound.FilePath))
+                                ?? global::Android.Media.MediaPlayer.Create(this, Resource.Raw.alert);
                         }
                     }
 
@@ -356,13 +357,18 @@ namespace Firebrigade.App.Android
         {
             try
             {
-                // The sound is stopped here too because Finish from the timeout or a bounce skips
-                // SilentAll.
+                // The sound is stopped here too in case Finish came without SilentAll.
                 if (mPlayer != null)
+                {
                     mPlayer.Stop();
+                    mPlayer.Release();
+                }
 
                 if (wakeLock != null)
                     wakeLock.Release();
+
+                keyLock?.ReenableKeyguard();
+                LocationManager.FromContext(this).RemoveUpdates(this);
 
                 if(_prevIntSettings != null)
                     SetInterruptionFilter(_prevIntSettings.Value);
@@ -404,9 +410,8 @@ namespace Firebrigade.App.Android
 
                 if (nManager.IsNotificationPolicyAccessGranted)
                 {
-                    // Each call overwrites the saved filter, so after two calls it holds the value
-                    // set by the first call rather than the user's own.
-                    _prevIntSettings = nManager.CurrentInterruptionFilter;
+                    // Only the first call saves the filter, so the user's own is put back in OnDestroy.
+                    _prevIntSettings = _prevIntSettings ?? nManager.CurrentInterruptionFilter;
                     nManager.SetInterruptionFilter(filter);
                 }
             }

@@ -422,6 +422,7 @@ namespace Firebrigade.App.Android {
                         // offered.
                         phonesQuery.MoveToFirst();
                         string phone = phonesQuery.GetString(phonesQuery.GetColumnIndex(ContactsContract.CommonDataKinds.Phone.Number));
+                        phonesQuery.Close();
                         string contactName = query.GetString(query.GetColumnIndex(ContactsContract.Contacts.InterfaceConsts.DisplayName));
                         
                         if (!string.IsNullOrEmpty(phone)) {

@@ -156,9 +156,8 @@ namespace Firestation.Shared.Api
 
         public async Task<ApiResult<bool?>> ForgotPassRequest(string email)
         {
-            // The email is appended without URL encoding, so a '+' or '&' in the address changes
-            // the query.
-            var forgotRequest = "forgotpass?email=" + email;
+            // The email is URL encoded, so a '+' or '&' in the address stays in it.
+            var forgotRequest = "forgotpass?email=" + WebUtility.UrlEncode(email);
 
             var request = new HttpRequestMessage(HttpMethod.Post, AUTH_URL + POSTFIX + forgotRequest);
             var response = await _httpClient.SendAsync(request);

@@ -37,17 +37,17 @@ namespace Firestation.Shared.Api
         }
 
         /// <summary>
-        /// Returns the code and its expiry; ("", 0) means failure. Query values are not URL
-        /// encoded, so spaces or '&amp;' in name, role or phone change the request.
+        /// Returns the code and its expiry; ("", 0) means failure. Name, role and phone are URL
+        /// encoded.
         /// </summary>
         public async Task<(string code, long expireTime)> GetMemberCode(string firestationServerId, string name, string role, string phone = null, long userProfileId = 0)
         {
             try
             {
-                var endpoint = $"{Api.ROOT_URL}member/code?firestationId={firestationServerId}&name={name}&role={role}&userProfileId={userProfileId}";
+                var endpoint = $"{Api.ROOT_URL}member/code?firestationId={firestationServerId}&name={WebUtility.UrlEncode(name)}&role={WebUtility.UrlEncode(role)}&userProfileId={userProfileId}";
                 if (!string.IsNullOrEmpty(phone))
                 {
-                    endpoint += $"&phone={phone}";
+                    endpoint += $"&phone={WebUtility.UrlEncode(phone)}";
                 }
 
                 var request = new HttpRequestMessage(HttpMethod.Get, endpoint);
@@ -313,11 +313,11 @@ namespace Firestation.Shared.Api
                 if (!string.IsNullOrEmpty(phone))
                 {
                     // The trailing '&' is left on the phone query; with email the query has none.
-                    endpoint += $"phone?phone={phone}&";
+                    endpoint += $"phone?phone={WebUtility.UrlEncode(phone)}&";
                 }
                 else if (!string.IsNullOrEmpty(email))
                 {
-                    endpoint += $"email?email={email}";
+                    endpoint += $"email?email={WebUtility.UrlEncode(email)}";
                 }
 
                 var request = new HttpRequestMessage(HttpMethod.Get, endpoint);

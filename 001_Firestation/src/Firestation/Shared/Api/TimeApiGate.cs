@@ -25,6 +25,7 @@ namespace Firestation.Shared.Api
         public async Task<long?> GetServerTime()
         {
             long? bestTimeDelta = null;
+            long? bestRoundTrip = null;
 
             for (int i = 0; i < 8; ++i)
             {
@@ -44,10 +45,10 @@ namespace Firestation.Shared.Api
                         ServerTime serverTime = JsonConvert.DeserializeObject<ServerTime>(content);
 
                         long timeDelta = serverTime.TimestampMs - (t1 + t3) / 2L;
-                        // Keeps the sample with the smallest absolute offset rather than the one
-                        // with the shortest round trip, so the result leans toward zero.
-                        if (bestTimeDelta == null || Math.Abs(bestTimeDelta.Value) > Math.Abs(timeDelta))
+                        // Keeps the sample with the shortest round trip, whose midpoint is the surest.
+                        if (bestRoundTrip == null || bestRoundTrip.Value > t3 - t1)
                         {
+                            bestRoundTrip = t3 - t1;
                             bestTimeDelta = timeDelta;
                         }
                     }

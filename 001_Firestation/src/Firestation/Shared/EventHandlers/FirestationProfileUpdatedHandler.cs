@@ -28,6 +28,11 @@ namespace Firestation.Shared.EventHandlers
             }
 
             var profile = _store.GetByEntityId(@event.EntityId);
+            // A station not stored yet leaves the event unhandled, to be applied on a later pass.
+            if (profile == null)
+            {
+                return false;
+            }
 
             profile.AccountId = _identity.GetUserId();
             profile.Address = @event.Address;

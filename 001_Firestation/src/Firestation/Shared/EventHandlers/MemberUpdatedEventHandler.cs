@@ -29,10 +29,11 @@ namespace Firestation.Shared.EventHandlers
             if (member == null)
             {
                 member = new FsMember();
+                // A member first known from an update is unconfirmed; a stored one keeps its state.
+                member.IsConfirmed = false;
             }
             member.EntityId = @event.EntityId;
             member.FirestationProfileId = @event.FirestationId;
-            member.IsConfirmed = false;
             member.Name = @event.Name;
             member.Phone = @event.Phone;
             member.Role = @event.Role;

@@ -7,7 +7,7 @@ namespace Firestation.Shared.Extensions
     {
         public static void SetError(this TextInputLayout til, string error = null)
         {
-            til.ErrorEnabled = string.IsNullOrWhiteSpace(error);
+            til.ErrorEnabled = !string.IsNullOrWhiteSpace(error);
             til.Error = error;
         }
 

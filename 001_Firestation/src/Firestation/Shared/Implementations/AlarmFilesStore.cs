@@ -50,14 +50,14 @@ namespace Firestation.Shared.Implementations
         }
 
         /// <summary>
-        /// Returns the insert result for a new row and the existing id after an update.
+        /// Returns the new row's id after an insert and the existing id after an update.
         /// </summary>
         public long Set(AlarmFile file)
         {
             using (var conn = dbHelper.GetDB())
             {
                 if (file.Id <= 0)
-                    return conn.Insert(file);
+                    return conn.Insert(file) == 1 ? file.Id : 0;
 
                 conn.Update(file);
                 return file.Id;

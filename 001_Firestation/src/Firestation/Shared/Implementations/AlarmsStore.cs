@@ -106,8 +106,8 @@ namespace Firestation.Shared.Implementations
         }
 
         /// <summary>
-        /// Tries each parser in turn and uses the first that does not throw; when all fail it falls
-        /// back to the current time, so the bad value is hidden.
+        /// Tries each parser in turn and uses the first that does not throw; when all fail it throws,
+        /// so the row is left out.
         /// </summary>
         private DateTimeOffset TryParseDateTime(string strDate, params Func<string, DateTimeOffset>[] converts)
         {
@@ -123,7 +123,7 @@ namespace Firestation.Shared.Implementations
                 }
             }
 
-            return DateTimeOffset.Now;
+            throw new FormatException("Unknown date format: " + strDate);
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace Firestation.Shared.Implementations
                         foreach (TimeZoneInfo tz in TimeZoneInfo.GetSystemTimeZones())
                         {
                             // Only whole hours are kept, so a +5:30 zone is read as +5.
-                            var foundOffset = parseDate(tz.DisplayName, tz.BaseUtcOffset.Hours);
+                            var foundOffset = parseDate(tz.StandardName, tz.BaseUtcOffset.Hours);
                             if (foundOffset == null)
                                 foundOffset = parseDate(tz.DaylightName, tz.BaseUtcOffset.Hours + 1);
                             if (foundOffset != null)
@@ -173,9 +173,9 @@ namespace Firestation.Shared.Implementations
                             }
                         }
 
-                        // The parsed instant is given the zone offset found above, for example
-                        // "... EST ..." becomes the parsed clock time at -5 hours.
-                        return new DateTimeOffset(DateTimeOffset.FromUnixTimeMilliseconds(PARSING_PATTERN.Parse(str).Time).DateTime, TimeSpan.FromHours(offset));
+                        // The parsed clock time, read in the device's zone, is given the zone offset
+                        // found above, for example "... EST ..." becomes that clock time at -5 hours.
+                        return new DateTimeOffset(DateTimeOffset.FromUnixTimeMilliseconds(PARSING_PATTERN.Parse(str).Time).ToLocalTime().DateTime, TimeSpan.FromHours(offset));
                     },
                     str => DateTimeOffset.FromUnixTimeMilliseconds(Java.Sql.Date.ValueOf(str).Time)
                     );

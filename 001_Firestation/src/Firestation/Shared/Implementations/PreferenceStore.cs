@@ -121,7 +121,7 @@ namespace Firestation.Shared.Implementations
                 {
                     prefs.PutBoolean(val.Key, (bool)val.Value);
                 }
-                else if (type.IsAssignableFrom(typeof(ICollection<string>)))
+                else if (typeof(ICollection<string>).IsAssignableFrom(type))
                 {
                     prefs.PutStringSet(val.Key, (ICollection<string>)val.Value);
                 }

@@ -51,8 +51,8 @@ namespace Firebrigade.App.Android.Adapters
         }
 
         /// <summary>
-        /// An offset of -1 replaces the whole list. Otherwise the first items.Count old entries are
-        /// kept and the new items appended; the loop bound is items.Count, not offset.
+        /// An offset of -1 replaces the whole list. Otherwise the first offset old entries are kept
+        /// and the new items appended.
         /// </summary>
         public void AddItems(List<AlarmRecord> items, int offset)
         {
@@ -64,7 +64,7 @@ namespace Firebrigade.App.Android.Adapters
             else
             {
                 var newData = new List<AlarmRecord>();
-                for (int i = 0; i < items.Count; i++)
+                for (int i = 0; i < offset; i++)
                 {
                     newData.Add(_data[i]);
                 }

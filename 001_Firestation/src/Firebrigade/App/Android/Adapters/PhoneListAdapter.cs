@@ -52,7 +52,7 @@ namespace Firebrigade.App.Android.Adapters
         }
 
         /// <summary>
-        /// An offset of -1 replaces the list. Otherwise the first items.Count old entries are kept
+        /// An offset of -1 replaces the list. Otherwise the first offset old entries are kept
         /// before the new items are appended.
         /// </summary>
         public void AddItems(List<PhoneNumber> items, int offset)
@@ -65,7 +65,7 @@ namespace Firebrigade.App.Android.Adapters
             else
             {
                 var newData = new List<PhoneNumber>();
-                for (int i = 0; i < items.Count; i++)
+                for (int i = 0; i < offset; i++)
                 {
                     newData.Add(data[i]);
                 }

@@ -35,7 +35,7 @@ namespace Firebrigade.App.Android.Fragments
             _analytics = scope.GetInstance<IAnalytics>();
             _bus = scope.GetInstance<IBus>();
 
-            var view = inflater.Inflate(Resource.Layout.editbook, container);
+            var view = inflater.Inflate(Resource.Layout.editbook, container, false);
             _bAdd = view.FindViewById<Button>(Resource.Id.bAdd);
             _bAdd.Click += (a, b) => Save();
             _etName = view.FindViewById<EditText>(Resource.Id.etName);

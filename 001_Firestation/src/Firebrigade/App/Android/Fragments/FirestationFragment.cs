@@ -53,7 +53,7 @@ namespace Firebrigade.App.Android.Fragments
             _bus = container1.GetInstance<IBus>();
             _unpairedObservable = container1.GetInstance<FirestationUnpairedObservable>();
 
-            var view = inflater.Inflate(Resource.Layout.fragment_firestations, container);
+            var view = inflater.Inflate(Resource.Layout.fragment_firestations, container, false);
 
             tvNoPairedStations = view.FindViewById<TextView>(Resource.Id.tvNoPairedStations);
             rvPairedStations = view.FindViewById<global::Android.Support.V7.Widget.RecyclerView>(Resource.Id.rvPairedStations);
@@ -121,16 +121,23 @@ namespace Firebrigade.App.Android.Fragments
                 }
                 else
                 {
-                    _stationsAdapter.Data.Clear();
-                    _stationsAdapter.Data.AddRange(mapped);
+                    Activity.RunOnUiThread(() =>
+                    {
+                        _stationsAdapter.Data.Clear();
+                        _stationsAdapter.Data.AddRange(mapped);
+                    });
                 }
                 Activity.RunOnUiThread(() => _stationsAdapter.NotifyDataSetChanged());
             }
             else
             {
-                // On an empty list the adapter keeps its old rows; only the empty-list label is
-                // shown.
-                Activity.RunOnUiThread(() => tvNoPairedStations.Visibility = ViewStates.Visible);
+                // On an empty list the adapter drops its old rows and the empty-list label is shown.
+                Activity.RunOnUiThread(() =>
+                {
+                    tvNoPairedStations.Visibility = ViewStates.Visible;
+                    _stationsAdapter?.Data.Clear();
+                    _stationsAdapter?.NotifyDataSetChanged();
+                });
             }
         }
 

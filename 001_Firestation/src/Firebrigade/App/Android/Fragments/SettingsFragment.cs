@@ -63,7 +63,7 @@ namespace Firebrigade.App.Android.Fragments
             _alarmFilesStore = container1.GetInstance<IAlarmFilesStore>();
             _identity = container1.GetInstance<Identity>();
             _payments = container1.GetInstance<Payments>();
-            var view = inflater.Inflate(Resource.Layout.fragment_settings, container);
+            var view = inflater.Inflate(Resource.Layout.fragment_settings, container, false);
 
             rbRing1 = view.FindViewById<RadioButton>(Resource.Id.rbRing1);
             rbRing2 = view.FindViewById<RadioButton>(Resource.Id.rbRing2);
@@ -288,8 +288,16 @@ namespace Firebrigade.App.Android.Fragments
                 var streamMaxVol = audioManager.GetStreamMaxVolume(Stream.Music);
                 aRingMode = audioManager.RingerMode;
                 aStreamMode = audioManager.GetStreamVolume(Stream.Music);
-                // Set it to max volume
-                audioManager.RingerMode = RingerMode.Normal;
+                // Set it to max volume; without do-not-disturb access a silent phone keeps its ringer
+                // mode, and the preview still plays on the music stream.
+                try
+                {
+                    audioManager.RingerMode = RingerMode.Normal;
+                }
+                catch (System.Exception ex)
+                {
+                    _analytics.TrackException(ex);
+                }
                 audioManager.SetStreamVolume(Stream.Music, streamMaxVol, 0);
                 // Play the alarm
                 var savedAlarm = _preferences.GetSavedAlarm();
@@ -319,7 +327,8 @@ namespace Firebrigade.App.Android.Fragments
                     }
                     else
                     {
-                        mPlayer = MediaPlayer.Create(_activity, global::Android.Net.Uri.Parse(customAlarm.FilePath));
+                        mPlayer = MediaPlayer.Create(_activity, global::Android.Net.Uri.Parse(customAlarm.FilePath))
+                            ?? MediaPlayer.Create(_activity, Resource.Raw.alarm_fw);
                     }
                 }
                 // The preview loops until the button is pressed again.

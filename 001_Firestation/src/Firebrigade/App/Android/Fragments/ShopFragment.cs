@@ -40,7 +40,7 @@ namespace Firebrigade.App.Android.Fragments
 
             // Views are looked up from the returned root, so every field below belongs to this
             // inflation.
-            View v = inflater.Inflate(Resource.Layout.Shop, container);
+            View v = inflater.Inflate(Resource.Layout.Shop, container, false);
             _vDonate = v.FindViewById(Resource.Id.viewDonate);
             _vDonateDone = v.FindViewById(Resource.Id.viewDonateDone);
             _tvDonateUntil = v.FindViewById<TextView>(Resource.Id.tvDonateUntil);

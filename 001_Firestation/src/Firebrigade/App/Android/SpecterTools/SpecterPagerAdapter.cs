@@ -69,11 +69,10 @@ namespace Firebrigade.App.Android.SpecterTools
             // updated list.
             pager.Adapter = null;
 
-            this.views.Add(v);
+            this.views.Insert(position, v);
 
             pager.Adapter = this;
 
-            // position is only echoed back; the view is always appended at the end.
             return position;
         }
 

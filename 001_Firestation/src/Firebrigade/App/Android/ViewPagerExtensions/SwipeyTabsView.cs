@@ -39,17 +39,17 @@ namespace Firebrigade.App.Android.ViewPagerExtensions
 		private float mDragX;
 
 
-		public SwipeyTabsView (Context context) : base (context, null)
+		public SwipeyTabsView (Context context) : this (context, null)
 		{
 		}
 
-		public SwipeyTabsView (Context context, IAttributeSet attrs) : base (context, attrs, 0)
+		public SwipeyTabsView (Context context, IAttributeSet attrs) : this (context, attrs, 0)
 		{
 		}
 
 		public SwipeyTabsView (Context context, IAttributeSet attrs, int defStyle) : base (context, attrs, defStyle)
 		{
-			TypedArray a = context.ObtainStyledAttributes (attrs, null, defStyle, 0);
+			TypedArray a = context.ObtainStyledAttributes (attrs, Resource.Styleable.SwipeyTabsView, defStyle, 0);
 			// Dimension at index 0, or -1 when absent; a negative value is resolved in
 			// OnSizeChanged.
 			mOutsideOffset = (int)a.GetDimension (0, -1);
@@ -62,14 +62,14 @@ namespace Firebrigade.App.Android.ViewPagerExtensions
 			SetOnTouchListener (this);
 		}
 
-		protected new float GetLeftFadingEdgeStrength ()
+		protected override float LeftFadingEdgeStrength
 		{
-			return 1.0f;
+			get { return 1.0f; }
 		}
 
-		protected new float GetRightFadingEdgeStrength ()
+		protected override float RightFadingEdgeStrength
 		{
-			return 1.0f;
+			get { return 1.0f; }
 		}
 
 		public void NotifyDatasetChanged ()
@@ -133,7 +133,7 @@ namespace Firebrigade.App.Android.ViewPagerExtensions
 			tab.SetOnTouchListener (this);
 		}
 
-		protected new void OnSizeChanged (int w, int h, int oldw, int oldh)
+		protected override void OnSizeChanged (int w, int h, int oldw, int oldh)
 		{
 			// A negative offset means no attribute was given; tabs are then parked a full view
 			// width past the edges.
@@ -154,7 +154,7 @@ namespace Firebrigade.App.Android.ViewPagerExtensions
 			CalculateNewPositions (true);
 		}
 
-		protected new void onMeasure (int widthMeasureSpec, int heightMeasureSpec)
+		protected override void OnMeasure (int widthMeasureSpec, int heightMeasureSpec)
 		{
 			int maxTabHeight = 0;
 
@@ -162,7 +162,7 @@ namespace Firebrigade.App.Android.ViewPagerExtensions
 			mHeightMeasureSpec = heightMeasureSpec;
 
 			int childWidthMeasureSpec = MeasureSpec.MakeMeasureSpec (MeasureSpec.GetSize (widthMeasureSpec), MeasureSpecMode.AtMost);
-			int childHeightMeasureSpec = MeasureSpec.MakeMeasureSpec (MeasureSpec.GetSize (widthMeasureSpec), MeasureSpecMode.AtMost);
+			int childHeightMeasureSpec = MeasureSpec.MakeMeasureSpec (MeasureSpec.GetSize (heightMeasureSpec), MeasureSpecMode.AtMost);
 
 			for (int i = 0; i < mTabsCount; i++)
 			{
@@ -185,7 +185,7 @@ namespace Firebrigade.App.Android.ViewPagerExtensions
 				);
 		}
 
-		protected new void onLayout (bool changed, int l, int t, int r, int b)
+		protected override void OnLayout (bool changed, int l, int t, int r, int b)
 		{
 			int x = PaddingTop;
 
@@ -509,6 +509,7 @@ namespace Firebrigade.App.Android.ViewPagerExtensions
 					break;
 
 				case MotionEventActions.Up:
+				case MotionEventActions.Cancel:
 					if (mPager.IsFakeDragging)
 					{
 						mPager.EndFakeDrag ();

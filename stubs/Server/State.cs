@@ -582,12 +582,12 @@ namespace Firestation.Stub.Server
 
         private static string Digits(string phone) => new string((phone ?? string.Empty).Where(char.IsDigit).ToArray());
 
-        /// <summary>Compares e-mails ignoring case; a space stands for the '+' that an unescaped query turns into one.</summary>
+        /// <summary>Compares e-mails ignoring case.</summary>
         public static bool SameEmail(string a, string b)
         {
             if (a == null || b == null)
                 return false;
-            return string.Equals(a.Trim().Replace(' ', '+'), b.Trim().Replace(' ', '+'), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>The event's Data as an object; a JSON string holding an object is read too.</summary>

@@ -33,6 +33,7 @@ namespace Firebrigade.Tests
             var firstTab = (Tab)tabs.GetChildAt(0);
             var second = (Tab)tabs.GetChildAt(1);
             Assert.Equal(new[] { 100, 0 }, new[] { firstTab.Highlight, second.Highlight });
+            Assert.Equal(new[] { 100, 48 }, new[] { second.Width, second.Height });
 
             foreach (var (action, x) in new[] { (MotionEventActions.Down, 800), (MotionEventActions.Move, 200), (MotionEventActions.Up, 200) })
                 tabs.DispatchTouchEvent(MotionEvent.Obtain(0, 0, action, x, 0, 0));

@@ -238,8 +238,8 @@ namespace Firebrigade.Tests
         }
 
         /// <summary>
-        /// Bus.Publish posts in the background with the token of the data folder set then, and can mark an event sent
-        /// before keeping it: wait a second for the posts, then send what is unmarked (the server keeps each once).
+        /// Bus.Publish posts in the background with the token of the data folder set then:
+        /// wait a second for the posts, then send what is unmarked (the server keeps each once).
         /// </summary>
         private static async Task Posted(Scope device)
         {

@@ -32,8 +32,8 @@ namespace Firestation.Shared.Implementations
         }
 
         /// <summary>
-        /// The server call runs in the background and is not awaited, so its result and any failure
-        /// are lost; the local save runs at once.
+        /// The local save runs at once; the server call then runs in the background and is not
+        /// awaited, so its result and any failure are lost.
         /// </summary>
         public void Publish<TEvent>(TEvent @event) where TEvent : IEvent
         {
@@ -53,11 +53,6 @@ namespace Firestation.Shared.Implementations
                 IsSyncOnServer = false
             };
 
-            Task.Run(async () =>
-            {
-                return await _eventApiGate.PublishEvent(e);
-            });
-
             // AlarmAppeared events go only to the server and are never kept locally.
             if (@event.EventType != "AlarmAppeared")
             {
@@ -70,6 +65,12 @@ namespace Firestation.Shared.Implementations
                 {
                 }
             }
+
+            // Posted after the local save, so marking the event sent finds its row.
+            Task.Run(async () =>
+            {
+                return await _eventApiGate.PublishEvent(e);
+            });
         }
 
         /// <summary>

@@ -320,7 +320,7 @@ namespace Android.Content.PM
 
 namespace Android.Content.Res
 {
-    /// <summary>No styled attributes are declared, so every lookup gives its default.</summary>
+    /// <summary>Attribute values are not read from the layout, so every lookup gives its default.</summary>
     public class TypedArray : Java.Lang.Object
     {
         public float GetDimension(int index, float defValue) => defValue;

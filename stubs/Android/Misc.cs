@@ -67,8 +67,7 @@ namespace Android.Media
                 var nm = (Android.App.NotificationManager)Phone.Application?.GetSystemService(Context.NotificationService);
                 if (Phone.Sdk >= 24 && (value == RingerMode.Silent) != (_ringerMode == RingerMode.Silent) && nm?.IsNotificationPolicyAccessGranted != true)
                     throw new Java.Lang.SecurityException("Not allowed to change Do Not Disturb state");
-                _ringerMode = value;
-                Phone.Print($"[audio] ringer {value}");
+                SwitchRinger(value);
             }
         }
 

@@ -32,7 +32,7 @@ namespace Firebrigade.Tests
         [Fact]
         public void AStringSetIsStoredAndABatchSubscriberKeepsWhatItWasGiven()
         {
-            var prefs = _scope.GetInstance<LorneVex.Core.Mobile.Interfaces.IPreferenceStore>();
+            var prefs = _scope.GetInstance<IPreferenceStore>();
             prefs.SetValue("numbers", new List<string> { "+420777000111" });
             Assert.Equal(new[] { "+420777000111" }, prefs.GetValue<ICollection<string>>("numbers", null));
 

@@ -1,4 +1,4 @@
-// One short run of the shared code's station-side calls (JOBS.md J16 to J20), as the station app would make them, against stubs/Server.
+// One short run of the shared code's station-side calls (sign-in, station profile, members, event sync, survey), as the station app would make them, against stubs/Server.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -57,7 +57,7 @@ namespace Firestation.Example.Station
             FirestationProfile profile = null;
             FsMember member = null;
 
-            await Job($"J16 sign-in (AuthApiGate), server {server}, station folder {stationFolder}", true, async () =>
+            await Step($"Sign-in (AuthApiGate), server {server}, station folder {stationFolder}", true, async () =>
             {
                 Print($"SignIn with a wrong password: error \"{(await auth.SignIn(Email, "wrong password")).Error}\"");
                 var (signIn, signedIn) = await SignIn(station);
@@ -69,7 +69,7 @@ namespace Firestation.Example.Station
                 Print($"ForgotPassRequest {Email}: {(await auth.ForgotPassRequest(Email)).Data}, unknown e-mail: {(await auth.ForgotPassRequest("nobody@station.test")).Data}");
             });
 
-            await Job("J17 station profile (commands through the Bus)", user != null, async () =>
+            await Step("Station profile (commands through the Bus)", user != null, async () =>
             {
                 station.GetInstance<FirestationProfileCreatedObservable>().Subscribe("example", p => { profile = p; Print($"FirestationProfileCreatedObservable: row {p.Id}, entity {p.EntityId}"); });
                 station.GetInstance<FirestationProfileUpdatedObservable>().Subscribe("example", p => Print($"FirestationProfileUpdatedObservable: entity {p.EntityId}"));
@@ -84,10 +84,10 @@ namespace Firestation.Example.Station
                 Print("events table: " + EventsTable(station));
             });
 
-            await Job("J18 members (MemberService, FsMemberApiGate)", profile != null, async () =>
+            await Step("Members (MemberService, FsMemberApiGate)", profile != null, async () =>
             {
                 var (phoneCode, phoneCodeExpiry) = await members.GetMemberCode("Phone", MemberService.ROLE_FIREFIGHTER);
-                Print($"GetMemberCode for the phone to pair with (J13): {phoneCode}, until {DateTimeOffset.FromUnixTimeMilliseconds(phoneCodeExpiry).ToLocalTime():HH:mm}");
+                Print($"GetMemberCode for the phone to pair with: {phoneCode}, until {DateTimeOffset.FromUnixTimeMilliseconds(phoneCodeExpiry).ToLocalTime():HH:mm}");
                 var userId = await members.CheckMemberWithEmail("member@station.test");
                 Print($"CheckMemberWithEmail \"marek@\": {await members.CheckMemberWithEmail("marek@")}, member@station.test: {userId}");
                 member = new FsMember { UserId = userId, FirestationProfileId = profile.Id, Name = "Marek Member", Role = "firefighter driver", Phone = "+420600000003" };
@@ -119,7 +119,7 @@ namespace Firestation.Example.Station
                 await Posted(station);
             });
 
-            await Job("J19 event sync (SyncManager)", member != null, async () =>
+            await Step("Event sync (SyncManager)", member != null, async () =>
             {
                 var sync = station.GetInstance<SyncManager>();
                 var events = station.GetInstance<IEventStore>();
@@ -142,7 +142,7 @@ namespace Firestation.Example.Station
                 Print("events table: " + EventsTable(second));
             });
 
-            await Job("J20 survey (FirestationApiGate), then sign-out", profile != null, async () =>
+            await Step("Survey (FirestationApiGate), then sign-out", profile != null, async () =>
             {
                 Phone.DataDir = stationFolder;
                 var firestations = station.GetInstance<FirestationApiGate>();
@@ -153,16 +153,16 @@ namespace Firestation.Example.Station
             });
         }
 
-        /// <summary>Runs a job unless an earlier one stopped before making what it needs; a fault is printed with its line.</summary>
-        private static async Task Job(string title, bool ready, Func<Task> job)
+        /// <summary>Runs a step unless an earlier one stopped before making what it needs; a fault is printed with its line.</summary>
+        private static async Task Step(string title, bool ready, Func<Task> step)
         {
             Console.WriteLine(title);
             try
             {
                 if (ready)
-                    await job();
+                    await step();
                 else
-                    Print("skipped: an earlier job stopped");
+                    Print("skipped: an earlier step stopped");
             }
             catch (Exception exception)
             {

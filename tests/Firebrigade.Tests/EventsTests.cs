@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Firebrigade.Tests
 {
-    /// <summary>J14: published events are kept in the events table and reach the backend.</summary>
+    /// <summary>Published events are kept in the events table and reach the backend.</summary>
     public class EventsTests : PhoneHostTest
     {
         private static readonly State ServerState = Program.StateOf(Server);

@@ -27,7 +27,7 @@ using Xunit;
 namespace Firebrigade.Tests
 {
     /// <summary>
-    /// J16 to J20 through the app's container against the in-process server, and the rules they rest on.
+    /// The station-side calls (sign-in, station profile, members, event sync, survey) through the app's container against the in-process server, and the rules they rest on.
     /// The server keeps each account's events for the whole run: tests that pull use an account of their own.
     /// </summary>
     public class StationTests : PhoneTest

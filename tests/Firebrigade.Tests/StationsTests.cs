@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Firebrigade.Tests
 {
-    /// <summary>J13: the paired stations screen against the in-process backend replacement.</summary>
+    /// <summary>The paired stations screen against the in-process backend replacement.</summary>
     public class StationsTests : PhoneHostTest
     {
         [Fact]

@@ -6,7 +6,7 @@ using Android.Runtime;
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { Base = 1, Kitkat = 19, Lollipop = 21, M = 23, N = 24, O = 26, P = 28, Q = 29 }
+    public enum BuildVersionCodes { Base = 1, Eclair = 5, Kitkat = 19, Lollipop = 21, M = 23, N = 24, O = 26, P = 28, Q = 29 }
 
     public static class Build
     {

@@ -59,7 +59,7 @@ namespace Firebrigade.App.Android {
         /// because every result is passed to it first.
         /// </summary>
         private const int PICK_CONTACT = 1;
-        private const int PERMISSION_REQ_CODE = 1339;
+        private const int PERMISSION_REQ_CODE = PermissionHelper.REQUEST_READ_CONTACTS;
 
         /// <summary>
         /// Screen ids are the values pushed on the history stack; SCREEN_MAIN is 0, so
@@ -390,7 +390,7 @@ namespace Firebrigade.App.Android {
         public override bool OnKeyDown(Keycode keyCode, KeyEvent @event) {
             // Only for API levels below 5; newer versions send the back key to OnBackPressed
             // directly.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt < 5 && keyCode == Keycode.Back && @event.RepeatCount == 0) {
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Eclair && keyCode == Keycode.Back && @event.RepeatCount == 0) {
                 OnBackPressed();
             }
 
@@ -407,7 +407,7 @@ namespace Firebrigade.App.Android {
             InAppBillingImplementation.HandleActivityResult(reqCode, resultCode, data);
 
             // handle contact pick
-            if (reqCode == PICK_CONTACT && (int)resultCode == (int)Result.Ok) {
+            if (reqCode == PICK_CONTACT && resultCode == Result.Ok) {
                 var contactUri = data.Data;
                 var query = ManagedQuery(contactUri, null, null, null, null);
                 if (query.MoveToFirst()) {

@@ -31,7 +31,7 @@ namespace Firestation.Shared.Helpers
         /// <summary>
         /// Runtime permissions apply only from API level 23; below that every check passes.
         /// </summary>
-        public static bool MustCheckPermission => (int)Build.VERSION.SdkInt >= 23;
+        public static bool MustCheckPermission => Build.VERSION.SdkInt >= BuildVersionCodes.M;
 
         static bool HasPermission(Context context, string perm)
         {

@@ -40,7 +40,7 @@ namespace Firebrigade.App.Android.Helpers
                 .SetAutoCancel(false)
                 .SetOngoing(true);
 
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26 /*Oreo*/)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 if (_channel == null)
                 {

@@ -43,7 +43,7 @@ namespace Firebrigade.App.Android
 
         private bool isVibrate;
         private RingerMode aRingMode;
-        private int aStreamMode;
+        private int aStreamVolume;
 
         private IAnalytics _analytics;
         private IAlarmsStore storeAlarms;
@@ -60,7 +60,7 @@ namespace Firebrigade.App.Android
         double _gpsLng;
         string _hash;
 
-        InterruptionFilter? _prevIntSettings;
+        InterruptionFilter? _prevInterruptionFilter;
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
@@ -190,14 +190,14 @@ namespace Firebrigade.App.Android
             // The hash of the alarm text links later status messages to this alarm.
             _hash = HashHelper.GetSha256Hash(message ?? string.Empty);
 
-            var al = new AlarmRecord
+            var alarm = new AlarmRecord
             {
                 Contact = phone,
                 Message = message,
                 Date = DateTimeOffset.Now
             };
 
-            storeAlarms.Set(al);
+            storeAlarms.Set(alarm);
 
             var stopTime = _preferences.GetValue("alarm_stop", 0);
 
@@ -219,7 +219,7 @@ namespace Firebrigade.App.Android
             {
                 _bus.Publish(new AlarmAppeared(NewId.NextGuid().ToString(), NewId.NextGuid().ToString())
                 {
-                    Content = al.Message
+                    Content = alarm.Message
                 });
             }
             catch (Exception ex)
@@ -227,14 +227,14 @@ namespace Firebrigade.App.Android
                 _analytics.TrackException(ex);
             }
 
-            var mSilentMode = _preferences.GetValue("silent_mode", false);
+            var silentMode = _preferences.GetValue("silent_mode", false);
 
-            var mVibrations = _preferences.GetValue("vibrations", true);
-            var mSoundsActivated = _preferences.GetValue("sounds", true);
+            var vibrations = _preferences.GetValue("vibrations", true);
+            var soundsActivated = _preferences.GetValue("sounds", true);
 
             tvMessage.Text = message;
 
-            if (!mSilentMode)
+            if (!silentMode)
             {
                 try
                 {
@@ -243,24 +243,24 @@ namespace Firebrigade.App.Android
                     SetInterruptionFilter(InterruptionFilter.All);
 
                     var am = (global::Android.Media.AudioManager) GetSystemService(AudioService);
-                    var streamVolume = am.GetStreamMaxVolume(global::Android.Media.Stream.Music);
+                    var streamMaxVol = am.GetStreamMaxVolume(global::Android.Media.Stream.Music);
 
                     // Ringer mode and music volume are saved before being raised so SilentAll can
                     // put them back.
                     aRingMode = am.RingerMode;
-                    aStreamMode = am.GetStreamVolume(global::Android.Media.Stream.Music);
+                    aStreamVolume = am.GetStreamVolume(global::Android.Media.Stream.Music);
 
                     am.RingerMode = RingerMode.Normal;
                     // Music is set to its maximum because the alarm sound plays on the music
                     // stream.
-                    am.SetStreamVolume(global::Android.Media.Stream.Music, streamVolume, 0);
+                    am.SetStreamVolume(global::Android.Media.Stream.Music, streamMaxVol, 0);
                 }
                 catch (Exception ex)
                 {
                     _analytics.TrackException(ex);
                 }
 
-                if (mVibrations)
+                if (vibrations)
                 {
                     var hand = new Handler();
 
@@ -271,25 +271,25 @@ namespace Firebrigade.App.Android
                     hand.Post(() => VibrateAction(hand));
                 }
 
-                if (mSoundsActivated)
+                if (soundsActivated)
                 {
-                    var base_sound_id = _preferences.GetSavedAlarm();
+                    var savedAlarm = _preferences.GetSavedAlarm();
 
                     // Ids 0 to 2 pick built-in sounds; 3 and up index the user's sound files from
                     // 0, falling back to the default sound when the file is gone.
-                    if (base_sound_id < 3)
+                    if (savedAlarm < 3)
                     {
                         var resId = Resource.Raw.alert;
 
-                        if (base_sound_id == 1)
+                        if (savedAlarm == 1)
                             resId = Resource.Raw.bell;
-                        else if (base_sound_id == 2)
+                        else if (savedAlarm == 2)
                             resId = Resource.Raw.pager;
                         mPlayer = global::Android.Media.MediaPlayer.Create(this, resId);
                     }
                     else
                     {
-                        var sound = _alarmFileStore.Get(base_sound_id - 3);
+                        var sound = _alarmFileStore.Get(savedAlarm - 3);
 
                         if (sound == null)
                         {
@@ -327,11 +327,11 @@ namespace Firebrigade.App.Android
             {
                 // A positive stored id marks a test-message number that is removed once an alarm
                 // arrives.
-                var testmessage = _preferences.GetValue("test_message", -1L);
+                var testContactId = _preferences.GetValue("test_message", -1L);
 
-                if (testmessage > 0)
+                if (testContactId > 0)
                 {
-                    _storePhoneNumbers.Delete(testmessage);
+                    _storePhoneNumbers.Delete(testContactId);
                 }
             }
             catch (Exception ex)
@@ -370,8 +370,8 @@ namespace Firebrigade.App.Android
                 keyLock?.ReenableKeyguard();
                 LocationManager.FromContext(this).RemoveUpdates(this);
 
-                if(_prevIntSettings != null)
-                    SetInterruptionFilter(_prevIntSettings.Value);
+                if(_prevInterruptionFilter != null)
+                    SetInterruptionFilter(_prevInterruptionFilter.Value);
             }
             catch (Exception ex)
             {
@@ -411,7 +411,7 @@ namespace Firebrigade.App.Android
                 if (nManager.IsNotificationPolicyAccessGranted)
                 {
                     // Only the first call saves the filter, so the user's own is put back in OnDestroy.
-                    _prevIntSettings = _prevIntSettings ?? nManager.CurrentInterruptionFilter;
+                    _prevInterruptionFilter = _prevInterruptionFilter ?? nManager.CurrentInterruptionFilter;
                     nManager.SetInterruptionFilter(filter);
                 }
             }
@@ -424,14 +424,14 @@ namespace Firebrigade.App.Android
             if (mPlayer != null)
                 mPlayer.Stop();
 
-            var mSilentMode = _preferences.GetValue("silent_mode", false);
+            var silentMode = _preferences.GetValue("silent_mode", false);
 
-            var mVibrations = _preferences.GetValue("vibrations", true);
-            var mSoundsActivated = _preferences.GetValue("sounds", true);
+            var vibrations = _preferences.GetValue("vibrations", true);
+            var soundsActivated = _preferences.GetValue("sounds", true);
 
             // Restores only when Init changed audio settings under the same preferences; a
             // preference changed during the alarm may skip or mis-restore.
-            if (!mSilentMode && (mSoundsActivated || mVibrations))
+            if (!silentMode && (soundsActivated || vibrations))
             {
                 try
                 {
@@ -439,7 +439,7 @@ namespace Firebrigade.App.Android
 
                     var am = (global::Android.Media.AudioManager) GetSystemService(AudioService);
                     am.RingerMode = aRingMode;
-                    am.SetStreamVolume(global::Android.Media.Stream.Music, aStreamMode, 0);
+                    am.SetStreamVolume(global::Android.Media.Stream.Music, aStreamVolume, 0);
                 }
                 catch (Exception ex)
                 {

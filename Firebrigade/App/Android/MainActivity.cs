@@ -323,7 +323,7 @@ namespace Firebrigade.App.Android {
             EditContactObservable editContactObservable = App.ContainerScope.GetInstance<EditContactObservable>();
             // After a save in the contact editor, leave the editor and reload the list so the
             // change shows; other screens ignore the event.
-            editContactObservable.Subscribe("MainActivity", (profile) => {
+            editContactObservable.Subscribe("MainActivity", (phone) => {
                 // changed contacts, so force reload
                 if (_historyStack.LastOrDefault() == SCREEN_EDIT_CONTACT) {
                     OnBackPressed();

@@ -126,28 +126,28 @@ namespace Firestation.Shared.Api
         public async Task<UserModel> LoadUserInfo()
         {
             var client = new UserInfoClient(AUTH_URL + USER_INFO_ENDPOINT);
-            var _tokenResponse = await client.GetAsync(_identity.GetUserAccessToken());
+            var userInfoResponse = await client.GetAsync(_identity.GetUserAccessToken());
 
             // A 401 is broadcast before the generic error check so listeners can react to an
             // expired session even though null is also returned.
-            if (_tokenResponse.HttpStatusCode == HttpStatusCode.Unauthorized)
+            if (userInfoResponse.HttpStatusCode == HttpStatusCode.Unauthorized)
             {
                 _unauthObs.Notify();
             }
 
-            if (_tokenResponse.IsError)
+            if (userInfoResponse.IsError)
             {
-                _analytics.TrackApiFailure("user info", string.Empty, (int)_tokenResponse.HttpStatusCode, _tokenResponse.Error);
+                _analytics.TrackApiFailure("user info", string.Empty, (int)userInfoResponse.HttpStatusCode, userInfoResponse.Error);
                 return null;
             }
 
-            var rolesResponse = _tokenResponse.TryGet("role");
+            var rolesResponse = userInfoResponse.TryGet("role");
             var result = new UserModel
             {
-                Email = _tokenResponse.TryGet("email"),
-                UserId = long.Parse(_tokenResponse.TryGet("sub")),
-                FirstName = _tokenResponse.TryGet("given_name"),
-                LastName = _tokenResponse.TryGet("family_name"),
+                Email = userInfoResponse.TryGet("email"),
+                UserId = long.Parse(userInfoResponse.TryGet("sub")),
+                FirstName = userInfoResponse.TryGet("given_name"),
+                LastName = userInfoResponse.TryGet("family_name"),
                 Roles = string.IsNullOrEmpty(rolesResponse) ? new []{ "firestation:owner"} : rolesResponse.Split(' ').Select(v => v.Trim()).ToArray(),
             };
 

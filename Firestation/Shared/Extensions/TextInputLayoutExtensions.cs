@@ -11,9 +11,9 @@ namespace Firestation.Shared.Extensions
             til.Error = error;
         }
 
-        public static void SetError(this TextInputLayout til, Activity _activity, int resId = 0)
+        public static void SetError(this TextInputLayout til, Activity activity, int resId = 0)
         {
-            SetError(til, resId == 0 ? string.Empty : _activity.GetString(resId));
+            SetError(til, resId == 0 ? string.Empty : activity.GetString(resId));
         }
     }
 }

@@ -39,7 +39,7 @@ namespace Firestation.Shared.Implementations
         {
             var metadata = _metadataProvider.Provide();
 
-            var e = new EventDbModel
+            var eventDb = new EventDbModel
             {
                 AccountId = _identity.GetUserId(),
                 EntityId = @event.EntityId,
@@ -59,7 +59,7 @@ namespace Firestation.Shared.Implementations
                 try
                 {
                     // A failed local save is swallowed so Publish never throws to its caller.
-                    _eventStore.Save(e);
+                    _eventStore.Save(eventDb);
                 }
                 catch
                 {
@@ -69,7 +69,7 @@ namespace Firestation.Shared.Implementations
             // Posted after the local save, so marking the event sent finds its row.
             Task.Run(async () =>
             {
-                return await _eventApiGate.PublishEvent(e);
+                return await _eventApiGate.PublishEvent(eventDb);
             });
         }
 
@@ -82,12 +82,12 @@ namespace Firestation.Shared.Implementations
             if (_handlers is null)
                 _handlers = _getCommandHandlers?.Invoke() ?? new Dictionary<Type, IHandleCommand>();
 
-            var coomandType = typeof(TCommand);
+            var commandType = typeof(TCommand);
 
-            if (!_handlers.ContainsKey(coomandType))
+            if (!_handlers.ContainsKey(commandType))
                 return;
 
-            _handlers[coomandType].Handle(command);
+            _handlers[commandType].Handle(command);
         }
     }
 }

@@ -69,7 +69,7 @@ namespace Firestation.Shared.Implementations
         {
             var db = dbHelper.WritableDatabase;
             var cursor = db.Query("events", COLUMNS, "event_id = ?",
-                                        new[] { eventId.ToString() }, null, null, "timestamp asc");
+                                        new[] { eventId }, null, null, "timestamp asc");
             try
             {
                 cursor.MoveToFirst();

@@ -52,8 +52,7 @@ namespace Firestation.Shared.Implementations
 
             using (var db = dbHelper.GetDB())
             {
-                var query = "SELECT * FROM [fs_members] WHERE firestation_profile_id = ? ORDER BY name ASC";
-                return db.Query<FsMember>(query, fsId);
+                return db.Query<FsMember>("SELECT * FROM [fs_members] WHERE firestation_profile_id = ? ORDER BY name ASC", fsId);
             }
         }
 

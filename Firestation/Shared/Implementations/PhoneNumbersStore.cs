@@ -45,12 +45,12 @@ namespace Firestation.Shared.Implementations
                         var result = db.Delete(number);
                         if (result == 1 && dbHelper.PublishEvents)
                         {
-                            var eCreateNumber = new ContactDeleted(_identity.GetUserId())
+                            var eDeleteNumber = new ContactDeleted(_identity.GetUserId())
                             {
                                 Phone = number.Phone,
                                 FirestationId = number.FirestationProfileId
                             };
-                            _bus.Publish(eCreateNumber);
+                            _bus.Publish(eDeleteNumber);
                         }
                     });
                 }
@@ -130,8 +130,7 @@ namespace Firestation.Shared.Implementations
         {
             using (var db = dbHelper.GetDB())
             {
-                var withPhone = "SELECT * FROM [phone_numbers] WHERE phone = ?";
-                return db.FindWithQuery<PhoneNumber>(withPhone, phone);
+                return db.FindWithQuery<PhoneNumber>("SELECT * FROM [phone_numbers] WHERE phone = ?", phone);
             }
         }
 

@@ -76,8 +76,7 @@ namespace Firestation.Shared.Services
             var members = _store.GetFirestationMembers(_identity.CurrentFirestationId);
             // ToDictionary throws on a repeated role argument, and a member whose Role is null
             // throws here.
-            var d = roles.ToDictionary(x => x, y => members.Where(m => m.Role.Contains(y)).ToList());
-            return d;
+            return roles.ToDictionary(x => x, y => members.Where(m => m.Role.Contains(y)).ToList());
         }
 
         /// <summary>

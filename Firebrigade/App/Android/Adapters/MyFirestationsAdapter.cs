@@ -27,9 +27,9 @@ namespace Firebrigade.App.Android.Adapters
 
         public override int ItemCount => Data.Count;
 
-        public override void OnBindViewHolder(RecyclerView.ViewHolder h, int position)
+        public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
         {
-            var viewHolder = (MyFirestationsViewHolder)h;
+            var viewHolder = (MyFirestationsViewHolder)holder;
             var vm = Data[position];
 
             // The holder keeps the entity id of the bound station, so its unpair button acts on

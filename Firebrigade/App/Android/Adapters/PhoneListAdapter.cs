@@ -89,12 +89,12 @@ namespace Firebrigade.App.Android.Adapters
             var item = data[position];
             // The ids look swapped, but tvUEmail gets the phone and tvUName the name, as the
             // layout expects.
-            var uname = view.FindViewById<TextView>(Resource.Id.tvUEmail);
-            uname.Text = item.Phone;
+            var tvPhone = view.FindViewById<TextView>(Resource.Id.tvUEmail);
+            tvPhone.Text = item.Phone;
 
 
-            var uemail = view.FindViewById<TextView>(Resource.Id.tvUName);
-            uemail.Text = item.Name;
+            var tvName = view.FindViewById<TextView>(Resource.Id.tvUName);
+            tvName.Text = item.Name;
 
             var bDelete = view.FindViewById<ImageButton>(Resource.Id.bDelete);
 

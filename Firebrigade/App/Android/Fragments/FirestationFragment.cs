@@ -46,12 +46,12 @@ namespace Firebrigade.App.Android.Fragments
         {
             _activity = (MainActivity)Activity;
 
-            var container1 = App.ContainerScope;
-            _analytics = container1.GetInstance<IAnalytics>();
-            _apiGate = container1.GetInstance<FsMemberApiGate>();
-            _preferences = container1.GetInstance<IPreferenceStore>();
-            _bus = container1.GetInstance<IBus>();
-            _unpairedObservable = container1.GetInstance<FirestationUnpairedObservable>();
+            var scope = App.ContainerScope;
+            _analytics = scope.GetInstance<IAnalytics>();
+            _apiGate = scope.GetInstance<FsMemberApiGate>();
+            _preferences = scope.GetInstance<IPreferenceStore>();
+            _bus = scope.GetInstance<IBus>();
+            _unpairedObservable = scope.GetInstance<FirestationUnpairedObservable>();
 
             var view = inflater.Inflate(Resource.Layout.fragment_firestations, container, false);
 

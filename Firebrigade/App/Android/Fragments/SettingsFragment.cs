@@ -50,19 +50,19 @@ namespace Firebrigade.App.Android.Fragments
         private MediaPlayer mPlayer = null;
         private bool isAlarmPlaying = false;
         private RingerMode aRingMode;
-        private int aStreamMode;
+        private int aStreamVolume;
         private IFilePicker filePicker;
 
         public override View OnCreateView(global::Android.Views.LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
             _activity = (MainActivity)Activity;
 
-            var container1 = App.ContainerScope;
-            _analytics = container1.GetInstance<IAnalytics>();
-            _preferences = container1.GetInstance<IPreferenceStore>();
-            _alarmFilesStore = container1.GetInstance<IAlarmFilesStore>();
-            _identity = container1.GetInstance<Identity>();
-            _payments = container1.GetInstance<Payments>();
+            var scope = App.ContainerScope;
+            _analytics = scope.GetInstance<IAnalytics>();
+            _preferences = scope.GetInstance<IPreferenceStore>();
+            _alarmFilesStore = scope.GetInstance<IAlarmFilesStore>();
+            _identity = scope.GetInstance<Identity>();
+            _payments = scope.GetInstance<Payments>();
             var view = inflater.Inflate(Resource.Layout.fragment_settings, container, false);
 
             rbRing1 = view.FindViewById<RadioButton>(Resource.Id.rbRing1);
@@ -84,7 +84,7 @@ namespace Firebrigade.App.Android.Fragments
             vPermDoNotDisturb.Click += (a, b) => PermissionHelper.CheckDoNotDisturb(_activity, false);
             ivPermDoNotDisturb = view.FindViewById<ImageView>(Resource.Id.ivPermDoNotDisturb);
             bAlarmStop = view.FindViewById<Button>(Resource.Id.bAlarmStop);
-            bAlarmStop.Click += (a, b) => ShopNumberPicker();
+            bAlarmStop.Click += (a, b) => ShowNumberPicker();
             bNewAlarm = view.FindViewById<Button>(Resource.Id.bAddNewAlarm);
             bNewAlarm.Click += async (a, b) => await ProceedNewAlarm();
             rbRing1.Tag = 0;
@@ -210,8 +210,7 @@ namespace Firebrigade.App.Android.Fragments
                 // From the last row down, so each removal leaves the rows still to remove in place.
                 for (int i = rgAlarms.ChildCount - 1; i >= 3; i--)
                 {
-                    var v = rgAlarms.GetChildAt(i);
-                    rgAlarms.RemoveView(v);
+                    rgAlarms.RemoveView(rgAlarms.GetChildAt(i));
                 }
                 var layoutInflater = LayoutInflater.FromContext(_activity);
 
@@ -280,14 +279,14 @@ namespace Firebrigade.App.Android.Fragments
                 ibPlayRing.SetImageResource(Resource.Drawable.ic_play_arrow_black_24dp);
                 isAlarmPlaying = false;
                 audioManager.RingerMode = aRingMode;
-                audioManager.SetStreamVolume(Stream.Music, aStreamMode, 0);
+                audioManager.SetStreamVolume(Stream.Music, aStreamVolume, 0);
             }
             else
             {
                 // Store the current ringer status
                 var streamMaxVol = audioManager.GetStreamMaxVolume(Stream.Music);
                 aRingMode = audioManager.RingerMode;
-                aStreamMode = audioManager.GetStreamVolume(Stream.Music);
+                aStreamVolume = audioManager.GetStreamVolume(Stream.Music);
                 // Set it to max volume; without do-not-disturb access a silent phone keeps its ringer
                 // mode, and the preview still plays on the music stream.
                 try
@@ -347,7 +346,7 @@ namespace Firebrigade.App.Android.Fragments
             bAlarmStop.Text = alarmStop == 0 ? Resources.GetString(Resource.String.not_set) : $"{alarmStop} {Resources.GetString(Resource.String.minutes)}";
         }
 
-        private void ShopNumberPicker()
+        private void ShowNumberPicker()
         {
             var numberPickerFragment = new NumberPickerFragment
             {
@@ -358,8 +357,7 @@ namespace Firebrigade.App.Android.Fragments
                 }
             };
             numberPickerFragment.SetInitVal(GetAlarmStop());
-            var ft = _activity.SupportFragmentManager;
-            numberPickerFragment.Show(ft, "NumberPicker");
+            numberPickerFragment.Show(_activity.SupportFragmentManager, "NumberPicker");
         }
 
         /// <summary>
@@ -372,26 +370,26 @@ namespace Firebrigade.App.Android.Fragments
             var isOk = false;
             try
             {
-                var f = await filePicker.PickFile();
-                if (f == null)
+                var pickedFile = await filePicker.PickFile();
+                if (pickedFile == null)
                 {
                     return false;
                 }
-                if (!f.FilePath.EndsWith(".mp3", System.StringComparison.OrdinalIgnoreCase))
+                if (!pickedFile.FilePath.EndsWith(".mp3", System.StringComparison.OrdinalIgnoreCase))
                 {
                     Toast.MakeText(_activity, Resource.String.alarm_file_only_mp3, ToastLength.Long).Show();
                     return false;
                 }
                 var alarms = _alarmFilesStore.Get();
-                if (alarms.Any(a => a.FilePath == f.FilePath || a.Name == f.FileName))
+                if (alarms.Any(a => a.FilePath == pickedFile.FilePath || a.Name == pickedFile.FileName))
                 {
                     Toast.MakeText(_activity, Resource.String.alarm_already_exists, ToastLength.Long).Show();
                     return false;
                 }
                 var file = new AlarmFile
                 {
-                    Name = f.FileName,
-                    FilePath = f.FilePath,
+                    Name = pickedFile.FileName,
+                    FilePath = pickedFile.FilePath,
                     AccountId = _identity.GetUserId()
                 };
                 // Store results of 0 or less count as failure. The list is rebuilt in either case.
@@ -409,10 +407,10 @@ namespace Firebrigade.App.Android.Fragments
         /// Updates the radio buttons first, then saves the choice. The value uses the same id
         /// scheme as the button tags.
         /// </summary>
-        private void SetRingAlarm(long r)
+        private void SetRingAlarm(long alarmId)
         {
-            UpdateSelectedAlarm(r);
-            _preferences.SetValue("ringtone", r);
+            UpdateSelectedAlarm(alarmId);
+            _preferences.SetValue("ringtone", alarmId);
         }
 
         private void UpdateSelectedAlarm(long alarmId)

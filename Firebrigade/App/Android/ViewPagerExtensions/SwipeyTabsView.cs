@@ -265,9 +265,9 @@ namespace Firebrigade.App.Android.ViewPagerExtensions
 			// moves them.
 			if (layout)
 			{
-				foreach (TabPosition p1 in mPositions)
+				foreach (TabPosition pos in mPositions)
 				{
-					p1.currentPos = p1.oldPos;
+					pos.currentPos = pos.oldPos;
 				}
 				RequestLayout ();
 			}

@@ -260,7 +260,7 @@ namespace Android.App
         public Dictionary<int, Notification> Shown { get; } = new Dictionary<int, Notification>();
         public List<NotificationChannel> Channels { get; } = new List<NotificationChannel>();
         public bool IsNotificationPolicyAccessGranted { get; set; }
-        public Android.App.InterruptionFilter CurrentInterruptionFilter { get; private set; } = Android.App.InterruptionFilter.All;
+        public InterruptionFilter CurrentInterruptionFilter { get; private set; } = InterruptionFilter.All;
 
         public void CreateNotificationChannel(NotificationChannel channel)
         {
@@ -279,7 +279,7 @@ namespace Android.App
         }
 
         /// <summary>As on Android, changing the filter without policy access throws.</summary>
-        public void SetInterruptionFilter(Android.App.InterruptionFilter filter)
+        public void SetInterruptionFilter(InterruptionFilter filter)
         {
             if (!IsNotificationPolicyAccessGranted)
                 throw new Java.Lang.SecurityException("Notification policy access denied");

@@ -36,7 +36,7 @@ namespace Android.Content
         public const string TelephonyService = "phone";
 
         public virtual string PackageName => "firebrigade.app.android";
-        public virtual Context ApplicationContext => (Context)Phone.Application ?? this;
+        public virtual Context ApplicationContext => Phone.Application ?? this;
         public virtual Resources Resources => Resources.Instance;
         public virtual PackageManager PackageManager => PackageManager.Instance;
         public virtual ContentResolver ContentResolver => ContentResolver.Instance;
@@ -47,7 +47,7 @@ namespace Android.Content
 
         /// <summary>Android reads attrs.length, so a null array throws.</summary>
         public TypedArray ObtainStyledAttributes(Android.Util.IAttributeSet set, int[] attrs, int defStyleAttr, int defStyleRes) =>
-            attrs == null ? throw new System.NullReferenceException("attrs") : new TypedArray();
+            attrs == null ? throw new NullReferenceException("attrs") : new TypedArray();
 
         public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => SharedPreferences.Open(name);
 
@@ -350,7 +350,7 @@ namespace Android.Content.Res
         public (string kind, string name)? Lookup(int id)
         {
             Load();
-            return _ids.TryGetValue(id, out var r) ? r : ((string, string)?)null;
+            return _ids.TryGetValue(id, out var r) ? r : null;
         }
 
         /// <summary>The id of a resource by kind and name, as @kind/name names it; 0 when unknown.</summary>
@@ -435,7 +435,7 @@ namespace Android.Content
                         phones.AddRow(new object[] { (long)(i + 1), Contacts[i].Number });
                 return phones;
             }
-            var cursor = new Database.MatrixCursor(new[] { "_id", "display_name", "has_phone_number" });
+            var cursor = new Database.MatrixCursor(new[] { Provider.ContactsContract.Contacts.InterfaceConsts.Id, Provider.ContactsContract.Contacts.InterfaceConsts.DisplayName, Provider.ContactsContract.Contacts.InterfaceConsts.HasPhoneNumber });
             if (text.StartsWith(Provider.ContactsContract.Contacts.ContentUri.ToString()))
             {
                 var id = text.Length > Provider.ContactsContract.Contacts.ContentUri.ToString().Length && int.TryParse(uri.LastPathSegment, out var n) ? n : 0;

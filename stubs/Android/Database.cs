@@ -73,7 +73,7 @@ namespace Android.Database
             switch (value)
             {
                 case null: return fromDouble(0);
-                case long l: return fromDouble(l) is T t && typeof(T) == typeof(long) ? (T)(object)l : fromDouble(l);
+                case long l: return typeof(T) == typeof(long) ? (T)(object)l : fromDouble(l);
                 case double d: return fromDouble(d);
                 default: return fromText(Convert.ToString(value));
             }

@@ -64,8 +64,8 @@ namespace Android.Media
             set
             {
                 // From Android 7 on, entering or leaving silent mode needs do-not-disturb access.
-                var nm = (Android.App.NotificationManager)Phone.Application?.GetSystemService(Context.NotificationService);
-                if (Phone.Sdk >= 24 && (value == RingerMode.Silent) != (_ringerMode == RingerMode.Silent) && nm?.IsNotificationPolicyAccessGranted != true)
+                var notifications = (Android.App.NotificationManager)Phone.Application?.GetSystemService(Context.NotificationService);
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.N && (value == RingerMode.Silent) != (_ringerMode == RingerMode.Silent) && notifications?.IsNotificationPolicyAccessGranted != true)
                     throw new Java.Lang.SecurityException("Not allowed to change Do Not Disturb state");
                 SwitchRinger(value);
             }
@@ -185,7 +185,7 @@ namespace Android.Telephony
         {
             Phone.Print($"[sms] received from {from}: {text}");
             var intent = new Intent(Provider.Telephony.Sms.Intents.SmsReceivedAction);
-            intent.Extras2 = new[] { new SmsMessage(from, text) };
+            intent.SmsMessages = new[] { new SmsMessage(from, text) };
             Phone.SendBroadcast(Phone.Application, intent);
         }
     }
@@ -207,7 +207,7 @@ namespace Android.Content
 {
     public partial class Intent
     {
-        internal Telephony.SmsMessage[] Extras2 { get; set; }
+        internal Telephony.SmsMessage[] SmsMessages { get; set; }
     }
 }
 
@@ -225,7 +225,7 @@ namespace Android.Provider
             public static class Intents
             {
                 public const string SmsReceivedAction = "android.provider.Telephony.SMS_RECEIVED";
-                public static Android.Telephony.SmsMessage[] GetMessagesFromIntent(Intent intent) => intent.Extras2;
+                public static Android.Telephony.SmsMessage[] GetMessagesFromIntent(Intent intent) => intent.SmsMessages;
             }
         }
     }

@@ -13,7 +13,7 @@ namespace Android.OS
         public static class VERSION
         {
             public static BuildVersionCodes SdkInt => (BuildVersionCodes)Phone.Sdk;
-            public static string Release => Phone.Sdk >= 28 ? "9" : Phone.Sdk >= 26 ? "8.0" : "7.1";
+            public static string Release => SdkInt >= BuildVersionCodes.P ? "9" : SdkInt >= BuildVersionCodes.O ? "8.0" : "7.1";
         }
     }
 

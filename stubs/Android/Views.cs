@@ -324,7 +324,7 @@ namespace Android.Views
 
             var type = FindViewType(element.Name.LocalName)
                 ?? throw new InvalidOperationException($"Binary XML: error inflating class {element.Name.LocalName}");
-            var view = (View)Activator.CreateInstance(type, Context, (IAttributeSet)attrs);
+            var view = (View)Activator.CreateInstance(type, Context, attrs);
             view.Id = attrs.Id;
             Apply(view, attrs);
             if (view is ViewGroup group)

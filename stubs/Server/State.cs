@@ -395,13 +395,13 @@ namespace Firestation.Stub.Server
             lock (_lock)
             {
                 var key = (code ?? string.Empty).Trim().ToUpperInvariant();
-                if (!_codes.TryGetValue(key, out var mc) || mc.Used)
+                if (!_codes.TryGetValue(key, out var memberCode) || memberCode.Used)
                     return (Outcome.NotFound, "invalid_code", null, 0);
-                if (mc.ExpiresMs < NowMs())
+                if (memberCode.ExpiresMs < NowMs())
                     return (Outcome.BadRequest, "expired_code", null, 0);
-                if (!_stations.ContainsKey(mc.StationId))
+                if (!_stations.ContainsKey(memberCode.StationId))
                     return (Outcome.NotFound, "unknown_station", null, 0);
-                mc.Used = true;
+                memberCode.Used = true;
 
                 var caller = LiveAccount(callerToken);
                 string token;
@@ -413,14 +413,14 @@ namespace Firestation.Stub.Server
                 {
                     var id = _nextId++;
                     long profileId;
-                    if (mc.UserProfileId > 0 && _profiles.ContainsKey(mc.UserProfileId))
+                    if (memberCode.UserProfileId > 0 && _profiles.ContainsKey(memberCode.UserProfileId))
                     {
-                        profileId = mc.UserProfileId;
+                        profileId = memberCode.UserProfileId;
                     }
                     else
                     {
                         profileId = id;
-                        _profiles[id] = new Profile { Id = id, UserId = id, FirstName = mc.Name, Phone = mc.Phone };
+                        _profiles[id] = new Profile { Id = id, UserId = id, FirstName = memberCode.Name, Phone = memberCode.Phone };
                     }
                     caller = new Account { Id = id, IsAnonymous = true, Role = "firestation:member", ProfileId = profileId };
                     _accounts[id] = caller;
@@ -429,16 +429,16 @@ namespace Firestation.Stub.Server
                     _accessTokens[token] = (id, long.MaxValue);
                 }
 
-                var pairing = _pairings.FirstOrDefault(p => p.StationId == mc.StationId && p.AccountId == caller.Id);
+                var pairing = _pairings.FirstOrDefault(p => p.StationId == memberCode.StationId && p.AccountId == caller.Id);
                 if (pairing == null)
                 {
-                    pairing = new Pairing { StationId = mc.StationId, AccountId = caller.Id };
+                    pairing = new Pairing { StationId = memberCode.StationId, AccountId = caller.Id };
                     _pairings.Add(pairing);
                 }
                 pairing.ProfileId = caller.ProfileId;
-                pairing.Name = NonEmpty(mc.Name, pairing.Name);
-                pairing.Role = NonEmpty(mc.Role, pairing.Role);
-                pairing.Phone = NonEmpty(mc.Phone, pairing.Phone);
+                pairing.Name = NonEmpty(memberCode.Name, pairing.Name);
+                pairing.Role = NonEmpty(memberCode.Role, pairing.Role);
+                pairing.Phone = NonEmpty(memberCode.Phone, pairing.Phone);
                 return (Outcome.Ok, null, token, caller.ProfileId);
             }
         }

@@ -13,14 +13,14 @@ namespace Firebrigade.Tests
 {
     public class AlarmTests : PhoneHostTest
     {
-        private const string Station = "+420777111222";
+        private const string StationNumber = "+420777111222";
 
         private void StartWithStationSaved(params (string key, object value)[] preferences)
         {
             var prefs = new PreferenceStore(new Context());
             foreach (var (key, value) in preferences) prefs.SetValue(key, value);
             Host.Start();
-            Run("tap tabPhones", "tap bAddContact", "type etName Station", $"type etPhone {Station}", "tap bAdd");
+            Run("tap tabPhones", "tap bAddContact", "type etName Station", $"type etPhone {StationNumber}", "tap bAdd");
         }
 
         private static int AlarmScreens => Phone.Activities.Count(a => a is Firebrigade.App.Android.AlertActivity && !a.IsFinishing);
@@ -33,7 +33,7 @@ namespace Firebrigade.Tests
             Run("sms +420999000000 spam");
             Assert.Equal(0, AlarmScreens);
 
-            var printed = Run($"sms {Station} \"Fire at the mill\"", "wait 2", $"sms {Station} again");
+            var printed = Run($"sms {StationNumber} \"Fire at the mill\"", "wait 2", $"sms {StationNumber} again");
             Assert.Equal(1, AlarmScreens);
             var screen = Screen();
             Assert.Contains("tvMessage TextView \"Fire at the mill\"", screen);
@@ -43,10 +43,10 @@ namespace Firebrigade.Tests
 
             Run("tap ibClose");
             Assert.Contains("keyguard on", Screen());
-            Assert.Contains($"tvRecContact TextView \"{DateTime.Now:dd.MM.yyyy} - {Station} (Station)\"", Screen());
+            Assert.Contains($"tvRecContact TextView \"{DateTime.Now:dd.MM.yyyy} - {StationNumber} (Station)\"", Screen());
             Assert.Contains("tvRecContent TextView \"Fire at the mill\"", Screen());
 
-            Run($"sms {Station} \"Second fire\"");
+            Run($"sms {StationNumber} \"Second fire\"");
             Assert.Equal(1, AlarmScreens);
             Assert.Contains("tvMessage TextView \"Second fire\"", Screen());
         }
@@ -56,7 +56,7 @@ namespace Firebrigade.Tests
         {
             StartWithStationSaved(("user_access_token", "paired"), ("user_profile_id", 42L),
                 ("qa_phone", "+420600111222"), ("qa_message_pos", "Coming"), ("qa_message_pos_send", true));
-            Run($"sms {Station} Fire");
+            Run($"sms {StationNumber} Fire");
 
             var printed = Run("tap bYes");
             Assert.Contains("[sms] sent to +420600111222: Coming", printed);
@@ -77,7 +77,7 @@ namespace Firebrigade.Tests
         public void NoSendsTheNegativeAnswerAndClosesToTheMainScreen()
         {
             StartWithStationSaved(("qa_phone", "+420600111222"), ("qa_message_neg", "Cannot"), ("qa_message_neg_send", true));
-            Run($"sms {Station} Fire");
+            Run($"sms {StationNumber} Fire");
 
             Assert.Contains("[sms] sent to +420600111222: Cannot", Run("tap bNo"));
             Assert.Contains("== MainActivity", Screen());
@@ -88,7 +88,7 @@ namespace Firebrigade.Tests
         public void SilentModeRaisesTheScreenWithoutSoundOrVibration()
         {
             StartWithStationSaved(("silent_mode", true));
-            Run($"sms {Station} Fire", "wait 3");
+            Run($"sms {StationNumber} Fire", "wait 3");
 
             Assert.Contains("sound off, vibrated 0x", Screen());
             Assert.Contains("tvMessage TextView \"Fire\"", Screen());
@@ -98,7 +98,7 @@ namespace Firebrigade.Tests
         public void TheAlarmStopTimeClosesTheScreen()
         {
             StartWithStationSaved(("alarm_stop", 1));
-            Run($"sms {Station} Fire", "wait 59");
+            Run($"sms {StationNumber} Fire", "wait 59");
             Assert.Equal(1, AlarmScreens);
 
             Run("wait 2");
@@ -108,7 +108,7 @@ namespace Firebrigade.Tests
             Run("wait 3");
             Assert.Equal(silenced, Screen());
 
-            Run($"sms {Station} Second");
+            Run($"sms {StationNumber} Second");
             Assert.Equal(1, AlarmScreens);
             Assert.Contains("tvMessage TextView \"Second\"", Screen());
         }
@@ -120,7 +120,7 @@ namespace Firebrigade.Tests
             Run("tap tvNotDisturbGranted");
             ((Android.App.NotificationManager)Phone.Application.GetSystemService(Context.NotificationService)).SetInterruptionFilter(Android.App.InterruptionFilter.Priority);
 
-            Run($"sms {Station} Fire");
+            Run($"sms {StationNumber} Fire");
             Assert.Contains("do not disturb filter All", Screen());
             Run("tap bYes", "tap ibClose");
             Assert.Contains("do not disturb filter Priority", Screen());
@@ -145,15 +145,15 @@ namespace Firebrigade.Tests
 
             Assert.Contains("tvMessage TextView \"Test alarm\"", Screen());
             var numbers = AppScope.GetInstance<IPhoneNumbersStore>().Get();
-            Assert.Equal(new[] { Station }, numbers.Select(n => n.Phone));
+            Assert.Equal(new[] { StationNumber }, numbers.Select(n => n.Phone));
         }
 
         [Fact]
         public void MessagesListNewestFirstAndDeletingTheLastShowsThePromoAgain()
         {
             StartWithStationSaved();
-            Run($"sms {Station} First", "tap ibClose");
-            Run($"sms {Station} Second", "tap ibClose");
+            Run($"sms {StationNumber} First", "tap ibClose");
+            Run($"sms {StationNumber} Second", "tap ibClose");
 
             var screen = Screen();
             Assert.InRange(screen.IndexOf("\"Second\""), 0, screen.IndexOf("\"First\""));

@@ -82,6 +82,6 @@ namespace Firebrigade.Tests
         }
 
         /// <summary>The running app's container scope.</summary>
-        protected static LightInject.Scope AppScope => Firebrigade.App.Android.App.ContainerScope;
+        protected static Scope AppScope => Firebrigade.App.Android.App.ContainerScope;
     }
 }
